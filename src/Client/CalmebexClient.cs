@@ -168,6 +168,7 @@ namespace Calmebex.ServiceLibrary.Client
                         s_ChannelFactory =
                           new ConfigurationChannelFactory<ICalmebexService>("https", proxy.Configuration, null);
                         s_ChannelFactory.ConfigureCredentials(SPServiceAuthenticationMode.Claims);
+                        RdfWireSerializerBehavior.applyTo(s_ChannelFactory.Endpoint);
                     }
                 }
             }

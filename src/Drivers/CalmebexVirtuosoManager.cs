@@ -8,7 +8,6 @@ using VDS.RDF.Update;
 using VDS.RDF.Query.Expressions.Functions.Sparql.Constructor;
 using VDS.RDF.Parsing.Handlers;
 using VDS.RDF.Update.Commands;
-using VDS.RDF.Ontology;
 using VDS.RDF.Parsing;
 using VDS.RDF.Writing;
 using VDS.RDF.Nodes;

@@ -13,7 +13,6 @@ using VDS.RDF.Update;
 using VDS.RDF.Query.Expressions.Functions.Sparql.Constructor;
 using VDS.RDF.Parsing.Handlers;
 using VDS.RDF.Update.Commands;
-using VDS.RDF.Ontology;
 using VDS.RDF.Parsing;
 using VDS.RDF.Writing;
 using VDS.RDF.Nodes;
@@ -209,6 +208,16 @@ namespace Calmebex.ServiceLibrary.Drivers {
         public override IEnumerable<Uri> ListGraphs()
         {
             return listGraphs();
+        }
+
+        public override IEnumerable<string> ListGraphNames()
+        {
+            return listGraphs().Select(u => u.AbsoluteUri);
+        }
+
+        public override void UpdateGraph(IRefNode graphName, IEnumerable<Triple> additions, IEnumerable<Triple> removals)
+        {
+            UpdateGraph(graphName.ToString(), additions, removals);
         }
 
         /// <summary>

@@ -117,6 +117,14 @@ namespace Calmebex.ServiceLibrary.Drivers {
       return listGraphs();
     }
 
+    public override IEnumerable<string> ListGraphNames() {
+      return ListGraphs().Select(u => u.AbsoluteUri);
+    }
+
+    public override void UpdateGraph(IRefNode graphName, IEnumerable<Triple> additions, IEnumerable<Triple> removals) {
+      this.UpdateGraph(graphName.ToString(), additions, removals);
+    }
+
     public override bool ListGraphsSupported {
       get { return true; }
     }

@@ -55,6 +55,14 @@ namespace Calmebex.ServiceLibrary.Drivers {
         /// IsReady throws instead of returning false, so any readiness check against this connector
         /// has to catch the exception.
         /// </summary>
+        public override IEnumerable<string> ListGraphNames() {
+            throw new NotSupportedException();
+        }
+
+        public override void UpdateGraph(IRefNode graphName, IEnumerable<Triple> additions, IEnumerable<Triple> removals) {
+            throw new NotSupportedException();
+        }
+
         public override bool IsReady {
             get { throw new NotSupportedException(); }
         }

@@ -345,7 +345,7 @@ namespace Calmebex.ServiceLibrary.Listeners {
                     // as yields null when the object is not a CalmebexServiceApplication.
                     CalmebexServiceApplication currentApplication = SPFarm.Local.GetObject(appID) as CalmebexServiceApplication;
 
-                    NowShareService ns = new NowShareService(currentApplication);
+                    INowShareService ns = new NowShareService(currentApplication);
 
                     // Same id: the old graph is dropped whatever its upload status. A null old uri
                     // throws here, and the outer catch cancels.

@@ -9,8 +9,6 @@ using Calmebex.ServiceLibrary.Client;
 using Calmebex.ServiceLibrary.Tools;
 using Calmebex.ServiceLibrary.Services.NowShare;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebControls;
 using System.Web.UI;
 
 namespace Calmebex.ServiceLibrary.Maintenance

@@ -80,7 +80,7 @@ namespace Calmebex.ServiceLibrary.Rewriters
                 {
                     counter++;
 
-                    newResultSet.Results.Add(new SparqlResult(set1));
+                    newResultSet.Results.Add(set1.ToSparqlResult());
 
                     set1 = new VDS.RDF.Query.Algebra.Set();
                     set1.ID = counter;
@@ -101,7 +101,7 @@ namespace Calmebex.ServiceLibrary.Rewriters
 
             }
 
-            newResultSet.Results.Add(new SparqlResult(set1));
+            newResultSet.Results.Add(set1.ToSparqlResult());
 
 
             return newResultSet;

@@ -158,7 +158,7 @@ namespace Calmebex.ServiceLibrary.Services
                         resultset.Add("S", t.Subject);
                         resultset.Add("P", t.Predicate);
                         resultset.Add("O", t.Object);
-                        sprq_res.Results.Add(new SparqlResult(resultset));
+                        sprq_res.Results.Add(((VDS.RDF.Query.Algebra.Set)resultset).ToSparqlResult());
                     }
                 return sprq_res;
             } else
@@ -328,7 +328,8 @@ namespace Calmebex.ServiceLibrary.Services
 
         Boolean ICalmebexService.IsCurrentReady()
         {
-            return ((ICalmebexService)this).IsReady(mTriplestoreUrl.AbsoluteUri, mType, mUser, mPass);
+            initialize();
+            return ((ICalmebexService)this).IsReady(mTriplestoreUrl.OriginalString, mType, mUser, mPass);
 
         }
 
@@ -394,8 +395,9 @@ namespace Calmebex.ServiceLibrary.Services
     {
         public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
         {
-            ServiceHostBase shb = base.CreateServiceHost(constructorString, baseAddresses);
+            ServiceHostBase shb = base.CreateServiceHost(Type.GetType(constructorString, true), baseAddresses);
             SPServiceHostOperations.Configure(shb, SPServiceAuthenticationMode.Claims);
+            foreach (System.ServiceModel.Description.ServiceEndpoint endpoint in shb.Description.Endpoints) RdfWireSerializerBehavior.applyTo(endpoint);
             return shb;
         }
     }

@@ -53,7 +53,7 @@ namespace Calmebex.ServiceLibrary.Services {
         SparqlResultSet ICalmebexService.Sparql(string sparqlQueryText) {
             this.initialize();
             Console.WriteLine("DUMMY-query: " + sparqlQueryText);
-            object resultObject = mTripleStore.ExecuteQuery(sparqlQueryText);
+            object resultObject = new LeviathanQueryProcessor(new VDS.RDF.Query.Datasets.InMemoryDataset(mTripleStore)).ProcessQuery(new SparqlQueryParser().ParseFromString(sparqlQueryText));
             if (resultObject is VDS.RDF.Query.SparqlResultSet)
             {
                 SparqlResultSet result = (VDS.RDF.Query.SparqlResultSet)resultObject;

@@ -17,7 +17,6 @@ using VDS.RDF.Query.Algebra;
 using VDS.RDF.Storage;
 using VDS.RDF.Writing;
 
-using Microsoft.Office.Server.UserProfiles;
 
 using Microsoft.SharePoint.Taxonomy;
 
@@ -71,7 +70,7 @@ namespace Calmebex.ServiceLibrary.Tools
 
             using (StreamReader sr = new StreamReader(file.OpenBinaryStream()))
             {
-                Graph g = new Graph();
+                VDS.RDF.Graph g = new VDS.RDF.Graph();
                 rdfParser.Load(g, sr);
 
                 IUriNode ontologyURI = OntologyMetadata.getOntologyURI(g);
@@ -373,7 +372,7 @@ namespace Calmebex.ServiceLibrary.Tools
             return ontologies;
         }
 
-        public static SparqlResultSet convertGraphToSparqlResultSet(Graph g)
+        public static SparqlResultSet convertGraphToSparqlResultSet(VDS.RDF.Graph g)
         {
             // Loading an empty results document declares the variables S, P and O on the set. Rows
             // are then added directly, one per triple.
@@ -400,7 +399,7 @@ namespace Calmebex.ServiceLibrary.Tools
                 set.Add("S", t.Subject);
                 set.Add("P", t.Predicate);
                 set.Add("O", t.Object);
-                sset.Results.Add(new SparqlResult(set));
+                sset.Results.Add(set.ToSparqlResult());
             }
 
             return sset;
@@ -639,7 +638,7 @@ namespace Calmebex.ServiceLibrary.Tools
             "</results>\r\n" +
             "</sparql>"));
 
-            Graph g = new Graph();
+            VDS.RDF.Graph g = new VDS.RDF.Graph();
 
             int rowid=0;
 
@@ -666,7 +665,7 @@ namespace Calmebex.ServiceLibrary.Tools
 
                 #endregion
 
-                sset.Results.Add(new SparqlResult(set1));
+                sset.Results.Add(set1.ToSparqlResult());
             }
 
 
@@ -725,7 +724,7 @@ namespace Calmebex.ServiceLibrary.Tools
 
             if (contentType.StartsWith("application/rdf+xml"))
             {
-                Graph g = new Graph();
+                VDS.RDF.Graph g = new VDS.RDF.Graph();
                 RdfXmlParser parser = new RdfXmlParser();
                 parser.Load(g, reader);
                 return g;

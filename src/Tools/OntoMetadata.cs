@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using VDS.RDF;
 using VDS.RDF.Parsing;
-using VDS.RDF.Ontology;
 using VDS.RDF.Query;
 using System.Data;
 using System.Web;
@@ -164,9 +163,9 @@ namespace Calmebex.ServiceLibrary.Tools
         /// Loading a graph from a given input file (could be in any supported format, e.g. RDF/XML, Turtle, RDFa)
         /// into a VDS.RDF graph is done automatically and could be used subsequently for querying data from it.
         /// </summary>
-        private OntologyGraph LoadGraphFromFile(string fileName)
+        private Graph LoadGraphFromFile(string fileName)
         {
-            var g = new OntologyGraph();
+            var g = new Graph();
             // Relative IRIs in the document resolve against this placeholder base. Two loads
             // within the same tick get the same base.
             g.BaseUri = UriFactory.Create("http://example.com/ontology_" + Environment.TickCount);
@@ -178,9 +177,9 @@ namespace Calmebex.ServiceLibrary.Tools
             return g;
         }
 
-        private OntologyGraph LoadGraphFromStream(Stream stream)
+        private Graph LoadGraphFromStream(Stream stream)
         {
-            var g = new OntologyGraph();
+            var g = new Graph();
             g.BaseUri = UriFactory.Create("http://example.com/ontology_" + Environment.TickCount);
             // Closing the reader also closes the caller's stream, which cannot be reused
             // afterwards.
@@ -206,9 +205,9 @@ namespace Calmebex.ServiceLibrary.Tools
             return g;
         }
 
-        private OntologyGraph LoadGraphFromContent(string data)
+        private Graph LoadGraphFromContent(string data)
         {
-            var g = new OntologyGraph();
+            var g = new Graph();
             g.BaseUri = UriFactory.Create("http://example.com/ontology_" + Environment.TickCount);
             IRdfReader rdfParser = StringParser.GetParser(data);
             if (rdfParser != null)
@@ -290,6 +289,11 @@ namespace Calmebex.ServiceLibrary.Tools
             }
         }
 
+        private static IEnumerable<ILiteralNode> getLiterals(IGraph g, INode subject, Uri predicate)
+        {
+            return g.GetTriplesWithSubjectPredicate(subject, g.CreateUriNode(predicate)).Select(t => t.Object).OfType<ILiteralNode>();
+        }
+
         /// <summary>
         /// Blank-node subjects are skipped. Returns null when no subject is a URI. With several
         /// owl:Ontology subjects, the result depends on the graph's enumeration order.
@@ -321,11 +325,10 @@ namespace Calmebex.ServiceLibrary.Tools
             IUriNode ontologyNode = getOntologyURI(g);
             if (ontologyNode != null)
             {
-                Ontology o = new Ontology(ontologyNode, g);
                 uri = ontologyNode.Uri.ToString();
-                version = getFirstString(o.VersionInfo);
-                documentation = getFirstString(o.Comment);
-                title = getFirstString(o.Label);
+                version = getFirstString(getLiterals(g, ontologyNode, OWL_VERSIONINFO));
+                documentation = getFirstString(getLiterals(g, ontologyNode, RDFS_COMMENT));
+                title = getFirstString(getLiterals(g, ontologyNode, RDFS_LABEL));
 
             }
             // Every rdf:type statement counts once, so a resource typed both owl:Class and

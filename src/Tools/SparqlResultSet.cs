@@ -176,7 +176,7 @@ namespace Calmebex.ServiceLibrary.Tools
       {
         return new SparqlResultExtended[0];
       }
-      SparqlResult exemplary = sparqlResult[0];
+      SparqlResult exemplary = (SparqlResult)sparqlResult[0];
       SparqlResultExtended[] results = new SparqlResultExtended[sparqlResult.Count];
       int i = 0;
       foreach (SparqlResult curRow in sparqlResult)

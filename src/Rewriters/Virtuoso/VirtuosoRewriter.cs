@@ -30,7 +30,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
         
         public VirtuosoRewriter()
         {
-            _nodeCreator = new Graph();
+            _nodeCreator = new VDS.RDF.Graph();
         }
 
         #region SPARQLRewriter Members
@@ -62,7 +62,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             // added to it.
             parser.Load(handler, new StringReader("<?xml version=\"1.0\"?>\r\n<sparql xmlns=\"http://www.w3.org/2005/sparql-results#\">\r\n\r\n  <head>\r\n   " + variableText + "\r\n  </head>\r\n  <results>\r\n</results>\r\n</sparql>"));
 
-            IGraph g = new Graph();
+            IGraph g = new VDS.RDF.Graph();
             int num = 0;
             foreach (SparqlResult r in set.Results)
             {
@@ -91,7 +91,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                     }
                     s.Add(var, value);
                 }
-                newSet.Results.Add(new SparqlResult(s));
+                newSet.Results.Add(((Set)s).ToSparqlResult());
 
             }
             
@@ -100,7 +100,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
 
         IGraph SPARQLRewriter.rewrite(IGraph g)
         {
-            IGraph returnGraph = new Graph();
+            IGraph returnGraph = new VDS.RDF.Graph();
             BaseTripleCollection triples = g.Triples;
             foreach (Triple t in triples)
             {
@@ -117,7 +117,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                     
                     // Subject and predicate are copied into the new graph so every node of the
                     // asserted triple belongs to returnGraph.
-                    newTriple = new Triple(Tools.CopyNode(t.Subject, returnGraph), Tools.CopyNode(t.Predicate, returnGraph), literalNode);
+                    newTriple = new Triple(t.Subject, t.Predicate, literalNode);
                 }
                 returnGraph.Assert(newTriple);
             }
@@ -211,7 +211,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                 ConstantTerm term = (ConstantTerm) expression;
                 // A constant does not depend on a solution, so it is evaluated with no context and
                 // binding index 0.
-                IValuedNode literalValue = term.Evaluate(null, 0);
+                IValuedNode literalValue = term.Node;
 
                 if (literalValue is BooleanNode)
                 {
@@ -321,7 +321,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             {
                 newURL = "http://www.dotnetrdf.org/leviathan#" + functor;
             }
-            return SparqlExpressionFactory.CreateExpression(new Uri(newURL), argsRewrite);
+            return SparqlExpressionFactory.CreateExpression(new Uri(newURL), argsRewrite, true);
         }
 
         string SPARQLRewriter.rewrite(SparqlUpdateCommand command)
