@@ -128,7 +128,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
         public override void DeleteGraph(string graphUri)
         {
             // SILENT makes deleting a missing graph succeed instead of failing.
-            sendSparqlUpdateCommand("DELETE SILENT GRAPH <" + escapeIri(graphUri) + ">");
+            sendSparqlUpdateCommand("DROP SILENT GRAPH <" + escapeIri(graphUri) + ">");
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
     public override void DeleteGraph(string graphUri) {
       // SILENT makes deleting a graph that does not exist succeed without error. escapeIri stops
       // characters such as '>' from ending the IRI early.
-      sendSparqlUpdateCommand("DELETE SILENT GRAPH <" + escapeIri(graphUri) + ">");
+      sendSparqlUpdateCommand("DROP SILENT GRAPH <" + escapeIri(graphUri) + ">");
     }
 
     public override void DeleteGraph(Uri graphUri) {

@@ -71,7 +71,7 @@ namespace Calmebex.ServiceLibrary.Services {
             List<Uri> result = new List<Uri>();
             foreach (IGraph g in mTripleStore.Graphs) {
                 // A graph loaded without a base URI contributes a null entry.
-                result.Add((Uri)g.BaseUri);
+                result.Add(g.Name is IUriNode ? ((IUriNode)g.Name).Uri : null);
             }
             return result;
         }
@@ -86,7 +86,7 @@ namespace Calmebex.ServiceLibrary.Services {
             this.initialize(); 
             // The graph name is inserted between angle brackets without escaping, so it must be an
             // absolute URI with no '>'.
-            string query = prefixes + " INSERT INTO <" + @graph + "> { " + triples + " }";
+            string query = prefixes + " INSERT DATA { GRAPH <" + @graph + "> { " + triples + " } }";
             Console.WriteLine("DUMMY-update: " + query);
             
             mTripleStore.ExecuteUpdate(query);

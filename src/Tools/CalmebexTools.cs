@@ -614,7 +614,9 @@ namespace Calmebex.ServiceLibrary.Tools
         /// </summary>
         public static SparqlResultSet rewriteUnboundVars(SparqlResultSet set)
         {
-            
+            // An ASK result has no variables to fill; copying it would lose its boolean.
+            if (set.ResultsType == SparqlResultsType.Boolean) return set;
+
             String sparqlvars = "";
 
             foreach (String svar in set.Variables)

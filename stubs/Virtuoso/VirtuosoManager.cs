@@ -70,13 +70,7 @@ namespace VDS.RDF.Storage
                     {
                         Graph g = new Graph();
                         while (r.Read())
-                            for (int i = 0; i < r.FieldCount; i++)
-                            {
-                                object v = r.GetValue(i);
-                                if (v is DBNull) continue;
-                                TurtleParser p = new TurtleParser();
-                                p.Load(g, new StringReader(v.ToString()));
-                            }
+                            g.Assert(new Triple(ToNode(nf, r.GetValue(0)), ToNode(nf, r.GetValue(1)), ToNode(nf, r.GetValue(2))));
                         return g;
                     }
                     List<string> vars = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();

@@ -173,10 +173,9 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                     LiteralNode literalNode = (LiteralNode) n.Node;
                     if (literalNode.DataType != null && literalNode.DataType.AbsoluteUri.Equals(XmlSpecsHelper.XmlSchemaDataTypeBoolean))
                     {
-                        // Any xsd:boolean literal in a triple pattern is replaced by "true" in the
-                        // store's datatype, whatever its original value, so a pattern on false
-                        // matches true.
-                        return new NodeMatchPattern(_nodeCreator.CreateLiteralNode("true", new Uri(BOOLEAN_URI_FOR_VIRT)));
+                        // An xsd:boolean literal in a triple pattern is replaced by its value in
+                        // the store's datatype.
+                        return new NodeMatchPattern(_nodeCreator.CreateLiteralNode(literalNode.AsValuedNode().AsBoolean() ? "true" : "false", new Uri(BOOLEAN_URI_FOR_VIRT)));
                     }
                 }
             }
