@@ -180,7 +180,11 @@ namespace Calmebex.Tests
                 s.Sparqlupdate("DELETE DATA { GRAPH <" + g + "> { <http://test.example/off> <http://test.example/flag> false } }");
                 Assert.Empty(subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));
             }
-            finally { app.Delete(); }
+            finally
+            {
+                app.Delete();
+                Farm.UseGenericRewriters();
+            }
         }
 
         private static int Count(IQueryableStorage m, string g)

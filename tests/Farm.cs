@@ -49,6 +49,15 @@ namespace Calmebex.Tests
 
         public void Dispose() { }
 
+        /// <summary>
+        /// The rewriter chain is process-wide, and a virtuoso service leaves its rewriter in it;
+        /// choosing the generic store clears it again for the hosted generic service.
+        /// </summary>
+        public static void UseGenericRewriters()
+        {
+            ((Calmebex.ServiceLibrary.Services.ICalmebexService)new Calmebex.ServiceLibrary.Services.CalmebexService()).IsReady(StoreUrl, "generic", "", "");
+        }
+
         static Farm()
         {
             AppDomain.CurrentDomain.DomainUnload += (s, e) => { if (store != null && !store.HasExited) store.Kill(); };

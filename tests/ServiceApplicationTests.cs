@@ -87,6 +87,7 @@ namespace Calmebex.Tests
             Assert.Equal("secret", SPARQLSettingsStorage.getTriplestorePass(app));
             Assert.Equal("cache", SPARQLSettingsStorage.getMemcachedHost(app));
             Assert.Equal(4242, SPARQLSettingsStorage.getMemcachedPort(app));
+            app.Delete();
         }
 
         [Fact]

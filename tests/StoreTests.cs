@@ -27,7 +27,11 @@ namespace Calmebex.Tests
 
         public StoreTests(Farm farm) { }
 
-        public void Dispose() { foreach (CalmebexServiceApplication a in apps) a.Delete(); }
+        public void Dispose()
+        {
+            foreach (CalmebexServiceApplication a in apps) a.Delete();
+            Farm.UseGenericRewriters();
+        }
 
         private INowShareService Service(string type, string url, string user = "", string pass = "")
         {

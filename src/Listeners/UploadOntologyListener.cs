@@ -195,7 +195,7 @@ namespace Calmebex.ServiceLibrary.Listeners {
             setProperty(item, "Ontology_x0020_ID", uri);
             setProperty(item, "Classes", metadata.classes);
             setProperty(item, "AnnotationProperties", metadata.annot_properties);
-            setProperty(item, "DatatypeProperties", metadata.data_properties);
+            setProperty(item, "DataProperties", metadata.data_properties);
             setProperty(item, "Individuals", metadata.individuals);
             setProperty(item, "ObjectProperties", metadata.obj_properties);
             setProperty(item, "Properties", metadata.properties);

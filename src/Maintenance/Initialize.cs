@@ -329,10 +329,9 @@ namespace Calmebex.ServiceLibrary.Maintenance
             {
                 using (SPWeb web = site.OpenWeb())
                 {
-                    for (int i = 0; i < web.Fields.Count; i++)
+                    for (int i = web.Fields.Count - 1; i >= 0; i--)
                     {
-                        // i still advances after a Delete shrinks the collection, so the field
-                        // that follows a deleted one is skipped in this pass.
+                        // Walks backwards, so a Delete does not move the fields still to visit.
                         if (web.Fields[i].Group == "CALMEBEX") web.Fields[i].Delete();
                     }
 

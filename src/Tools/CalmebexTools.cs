@@ -352,13 +352,13 @@ namespace Calmebex.ServiceLibrary.Tools
                 foreach (SPList list in web.Lists)
                 {
                     // Only lists that carry the content type named OntologyMetadata, and only
-                    // items whose UploadStatus is "uploaded".
+                    // items whose Upload Status is "uploaded".
                     if (list.ContentTypes["OntologyMetadata"] != null)
                     {
                         //find ontologies that were uploaded
                         foreach (SPListItem item in list.Items)
                         {
-                            if (item["UploadStatus"].Equals("uploaded"))
+                            if (item["Upload Status"].Equals("uploaded"))
                             {
                                 SPFile file = item.File;
                                 ontologies.Add(file);

@@ -202,7 +202,7 @@ namespace Microsoft.SharePoint
             return ct;
         }
         internal void Remove(SPContentType ct) { types.Remove(ct); }
-        public IEnumerator<SPContentType> GetEnumerator() { return types.ToList().GetEnumerator(); }
+        public IEnumerator<SPContentType> GetEnumerator() { return All.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
@@ -342,7 +342,7 @@ namespace Microsoft.SharePoint
         public SPFolder RootFolder { get; private set; }
         public bool ContentTypesEnabled { get; set; }
         public bool HasExternalDataSource { get { return false; } }
-        public string DefaultViewUrl { get { return "/" + Title + "/Forms/AllItems.aspx"; } }
+        public string DefaultViewUrl { get { return new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/" + Title + "/Forms/AllItems.aspx"; } }
         public SPListItemCollection Items { get { return new SPListItemCollection(items.ToList()); } }
         public SPListItem GetItemById(int id) { return items.FirstOrDefault(i => i.ID == id) ?? throw new ArgumentException("Item does not exist."); }
         public SPListItem AddItem()
@@ -594,7 +594,8 @@ namespace Microsoft.SharePoint
 
     public class SPItemEventProperties
     {
-        internal SPItemEventProperties(SPList list, int itemId, string fileName)
+        /// <summary>Stand-in: the properties SharePoint hands a receiver for an item (0 before it exists) and its file.</summary>
+        public SPItemEventProperties(SPList list, int itemId, string fileName)
         {
             List = list;
             ListItemId = itemId;

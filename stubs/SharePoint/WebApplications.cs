@@ -67,13 +67,14 @@ namespace Microsoft.SharePoint.Administration
         public EventSeverity EventSeverity { get; private set; }
     }
 
-    /// <summary>Writes SharePoint trace entries to System.Diagnostics.Trace (ULS stands in).</summary>
+    /// <summary>SharePoint's trace log (ULS), kept in memory: one line an entry.</summary>
     public sealed class SPDiagnosticsService
     {
         public static SPDiagnosticsService Local { get; set; } = new SPDiagnosticsService();
+        public List<string> Entries { get; } = new List<string>();
         public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
         {
-            System.Diagnostics.Trace.WriteLine(severity + " " + output + (data.Length > 0 ? " " + string.Join(" ", data) : ""), category.Name);
+            lock (Entries) Entries.Add(category.Name + " " + severity + " " + output + (data.Length > 0 ? " " + string.Join(" ", data) : ""));
         }
     }
 

@@ -84,6 +84,7 @@ class TripleStoreServer
         }
         catch (Exception e)
         {
+            Console.WriteLine("Triple store: " + ctx.Request.Url.AbsolutePath + ": " + e.Message);
             try { Reply(res, 400, "text/plain", e.Message); } catch { }
         }
     }
