@@ -39,13 +39,13 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             // axis variables.
             if (CommandOptions.ContainsKey("xAxis") && CommandOptions.ContainsKey("yAxis"))
             {
-                string[] xAxis = CommandOptions["xAxis"].Split(',');
+                string[] xAxis = CommandOptions["xAxis"].Split(',').Select(x => x.Trim()).ToArray();
                 string yAxis = CommandOptions["yAxis"];
                 string[] groupBy = xAxis;
 
                 if (CommandOptions.ContainsKey("groupBy"))
                 {
-                    groupBy = CommandOptions["groupBy"].Split(',');
+                    groupBy = CommandOptions["groupBy"].Split(',').Select(x => x.Trim()).ToArray();
                 }
                 GooglePrinterRewriter rewriter = new GooglePrinterRewriter(groupBy, xAxis, yAxis);
                 resultSet = rewriter.rewrite(resultSet);

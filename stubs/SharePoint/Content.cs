@@ -362,7 +362,7 @@ namespace Microsoft.SharePoint
             SPListItem item = AddItem();
             item.File = new SPFile(item, name, content);
             item.values["FileLeafRef"] = name;
-            item.values["FileRef"] = item.File.Url;
+            item.values["FileRef"] = new Uri(ParentWeb.Url).AbsolutePath.TrimEnd('/') + "/" + item.File.Url;
             SPItemEventProperties after = new SPItemEventProperties(this, item.ID, name);
             foreach (SPItemEventReceiver r in EventReceivers.Create(SPEventReceiverType.ItemAdded)) r.ItemAdded(after);
             return item.File;
@@ -461,14 +461,15 @@ namespace Microsoft.SharePoint
         /// <summary>
         /// Runs a site data query over the document libraries of every web in the site
         /// collection: the CAML Where (Eq / Or on fields, lookup ids compared for LookupId='TRUE')
-        /// selects items, and the row holds the web URL, item id, list id and the view fields.
+        /// selects items, and the row holds the list id, web id, item id and the view
+        /// fields (FileRef and FileLeafRef as "id;#value").
         /// </summary>
         public DataTable GetSiteData(SPSiteDataQuery query)
         {
             DataTable table = new DataTable();
-            table.Columns.Add("WebUrl");
-            table.Columns.Add("ID");
             table.Columns.Add("ListId");
+            table.Columns.Add("WebId");
+            table.Columns.Add("ID");
             List<string> viewFields = XElement.Parse("<v>" + query.ViewFields + "</v>").Elements("FieldRef").Select(e => (string)e.Attribute("Name")).ToList();
             foreach (string v in viewFields) table.Columns.Add(v);
             XElement where = XElement.Parse(query.Query).Elements().FirstOrDefault();
@@ -483,12 +484,13 @@ namespace Microsoft.SharePoint
                     {
                         if (where != null && !Matches(where, item)) continue;
                         DataRow row = table.NewRow();
-                        row[0] = w.Url; row[1] = item.ID.ToString(); row[2] = l.ID.ToString("B");
+                        row[0] = l.ID.ToString("B"); row[1] = w.ID.ToString("B"); row[2] = item.ID.ToString();
                         foreach (string v in viewFields)
                         {
                             SPField f = l.Fields.TryFind(v);
                             object val = f == null ? null : item[f.InternalName];
-                            row[v] = val == null ? "" : val.ToString();
+                            if (val is IEnumerable && !(val is string)) val = string.Join(";", ((IEnumerable)val).Cast<object>());
+                            row[v] = val == null ? "" : (v == "FileRef" || v == "FileLeafRef" ? item.ID + ";#" + val.ToString().TrimStart('/') : val.ToString());
                         }
                         table.Rows.Add(row);
                     }
