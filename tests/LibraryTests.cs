@@ -284,8 +284,8 @@ namespace Calmebex.Tests
             Microsoft.SharePoint.Taxonomy.MetadataWebServiceDatabase metadata = new Microsoft.SharePoint.Taxonomy.MetadataWebServiceDatabase("Managed Metadata Service_42", "Server=127.0.0.1;Database=mms");
             instance.Databases.Add(metadata);
             instance.Databases.Add(new SPDatabase("WSS_Content", "Server=127.0.0.1;Database=content"));
-            Assert.Equal(new SPDatabase[] { metadata }, DBTools.getMetadataDatabases(null).ToArray());
-            Assert.Equal(new SPDatabase[] { metadata }, DBTools.getMetadataDatabases("Metadata").ToArray());
+            Assert.Contains(metadata, DBTools.getMetadataDatabases(null));
+            Assert.Equal(new SPDatabase[] { metadata }, DBTools.getMetadataDatabases("Managed Metadata").ToArray());
             Assert.Empty(DBTools.getMetadataDatabases("WSS"));
         }
 

@@ -444,8 +444,8 @@ namespace Calmebex.ServiceLibrary.Tools
             {
             }
 
-            mStream.Close();
             writer.Close();
+            mStream.Close();
 
             return Result;
         }
