@@ -11,7 +11,7 @@ namespace Calmebex.Example
 {
     /// <summary>
     /// Does the host's part that SharePoint does when it loads this library: registers the farm
-    /// service, creates and provisions the service application, hosts its WCF service the way
+    /// service and its instance on this server, creates and provisions the service application, hosts its WCF service the way
     /// IIS does (from the .svc file in the install folder) and connects a proxy in the default
     /// proxy group.
     /// </summary>
@@ -24,6 +24,7 @@ namespace Calmebex.Example
             {
                 service = new CalmebexService(SPFarm.Local);
                 service.Update();
+                new CalmebexServiceInstance(SPServer.Local, service).Provision();
             }
 
             CalmebexServiceApplication application = new CalmebexServiceApplication("CALMEBEX", service, new SPIisWebServiceApplicationPool("CalmebexAppPool"));

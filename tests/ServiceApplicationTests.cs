@@ -25,6 +25,9 @@ namespace Calmebex.Tests
             CalmebexService concrete = (CalmebexService)service;
             Assert.Equal("/_admin/CalmebexServiceApplication/default.aspx", concrete.GetCreateApplicationLink(typeof(CalmebexServiceApplication)).Url);
             Assert.Equal(SPCreateApplicationOptions.None, concrete.GetCreateApplicationOptions(typeof(CalmebexServiceApplication)));
+            SPServiceInstance instance = concrete.Instances.Single();
+            Assert.IsType<CalmebexServiceInstance>(instance);
+            Assert.Equal(SPObjectStatus.Online, instance.Status);
         }
 
         [Fact]
