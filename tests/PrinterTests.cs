@@ -100,12 +100,12 @@ namespace Calmebex.Tests
                 VariableMappings = new Dictionary<string, string> { { "city", "label" } },
                 VariablesToSend = new Dictionary<string, string> { { "person", "who" } },
             };
-            SparqlResultSet rs = Results(new[] { "person", "city", "label", "n", "d", "hidden" },
-                new[] { "<" + X + "people#Ada_Lovelace>", "<" + X + "New_York%2C_NY>", "The Big Apple", "1234567" + Int, "3.14159" + Dec, "secret" });
+            SparqlResultSet rs = Results(new[] { "person", "city", "label", "n", "d", "plain", "hidden" },
+                new[] { "<" + X + "people#Ada_Lovelace>", "<" + X + "New_York%2C_NY>", "The Big Apple", "1234567" + Int, "3.14159" + Dec, "42", "secret" });
             string html = p.getHTML(rs);
-            Assert.Contains("<th>person</th><th>city</th><th>label</th><th>n</th><th>d</th></tr>", html);
+            Assert.Contains("<th>person</th><th>city</th><th>label</th><th>n</th><th>d</th><th>plain</th></tr>", html);
             Assert.DoesNotContain("secret", html);
-            Assert.Contains("<td>1,234,567</td><td>3.14</td>", html);
+            Assert.Contains("<td>1,234,567</td><td>3.14</td><td>42.00</td>", html);
             Assert.Contains("<a href=\"" + X + "New_York%2C_NY\" >The Big Apple</a>", html);
             Assert.Contains("<a data=\"who;" + X + "people#Ada_Lovelace\" onclick=", html);
             Assert.Contains(">Ada Lovelace</a>", html);

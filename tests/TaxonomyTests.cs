@@ -132,6 +132,8 @@ namespace Calmebex.Tests
             foreach (string name in new[] { "menu.docx", "margherita.pdf", "other.txt" })
                 docs.RootFolder.Files.Add(name, Encoding.UTF8.GetBytes(name));
             docs.Items[0]["Title"] = "Pizza menu";
+            docs.Fields.Add("Cook", SPFieldType.Text, false);
+            docs.Items[0]["Cook"] = "Mario";
             topic.SetFieldValue(docs.Items[0], pizza);
             topic.SetFieldValue(docs.Items[1], margherita);
             return docs;
@@ -146,7 +148,7 @@ namespace Calmebex.Tests
             Assert.Equal("v", send["x"]);
             Assert.Equal("x", map["y"]);
 
-            CalmebexDocumentListPrinter printer = new CalmebexDocumentListPrinter { Options = "!Termstore=" + store.Name + "\n!IncludeSubterms=" + subterms + "\nTopic;Docs", VariablesToHide = hide };
+            CalmebexDocumentListPrinter printer = new CalmebexDocumentListPrinter { Options = "!Termstore=" + store.Name + "\n!IncludeSubterms=" + subterms + "\nTopic;Docs\nCook;Docs", VariablesToHide = hide };
             printer.Decorator = new CalmebexDocumentByTermDecorator(decorate, printer);
             return printer.getHTML(PrinterTests.Results(new[] { "dish", "label" }, new[] { "<http://test.example/Pizza>", "Pizza" }));
         }
@@ -157,7 +159,8 @@ namespace Calmebex.Tests
             TaxonomyField topic;
             SPDocumentLibrary docs = Documents(out topic);
             string html = Print(topic, false);
-            Assert.Contains("<thead><tr><th class=\"calmebex_qp_dl_icon\"></th><th>Document</th><th>Topic</th></tr></thead>", html);
+            Assert.Contains("<thead><tr><th class=\"calmebex_qp_dl_icon\"></th><th>Document</th><th>Topic</th><th>Cook</th></tr></thead>", html);
+            Assert.Contains("<td>Pizza</td><td>Mario</td>", html);
             Assert.Contains("<li><a href=\"http://docs" + stores + ".example/sites/food/Docs/menu.docx\">Pizza menu</a>", html);
             Assert.Contains("<img src=\"/_layouts/images/icdocx.gif\" />", html);
             Assert.Contains("<td>Pizza</td>", html);

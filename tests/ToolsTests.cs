@@ -69,7 +69,9 @@ namespace Calmebex.Tests
             Assert.True(CalmebexTools.isNumericLiteral(f.CreateLiteralNode("2.5", new Uri(XmlSpecsHelper.XmlSchemaDataTypeDouble))));
             Assert.False(CalmebexTools.isIntegerLiteral(f.CreateLiteralNode("2.5", new Uri(XmlSpecsHelper.XmlSchemaDataTypeDouble))));
             Assert.True(CalmebexTools.isIntegerLiteral(f.CreateLiteralNode("7", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInt))));
-            Assert.False(CalmebexTools.isNumericLiteral(f.CreateLiteralNode("7", new Uri(XmlSpecsHelper.XmlSchemaDataTypeString))));
+            Assert.True(CalmebexTools.isNumericLiteral(f.CreateLiteralNode("7")));
+            Assert.False(CalmebexTools.isNumericLiteral(f.CreateLiteralNode("seven")));
+            Assert.False(CalmebexTools.isIntegerLiteral(f.CreateLiteralNode("7")));
 
             Assert.Equal("a_b_0x2D_c_0x20AC_", CalmebexTools.encodeAsAlphanumeric("a b-c\u20ac"));
             Assert.Equal("a_b-c\u20ac", CalmebexTools.decodeAsAlphanumeric("a_b_0x2D_c_0x20AC_"));

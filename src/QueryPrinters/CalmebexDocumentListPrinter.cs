@@ -259,18 +259,18 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             if (internalField.Type == SPFieldType.DateTime)
             {
                 // Throws FormatException if the text is not a parseable date.
-                val = DateTime.Parse(n.ToString());
+                val = DateTime.Parse(((ILiteralNode)n).Value);
             }
             else if (internalField.TypeAsString == "TaxonomyFieldTypeMulti" || internalField.TypeAsString == "TaxonomyFieldType")
             {
                 /// Taxonomy! We should implode the labels.
-                String[] values = n.ToString().Split(';');
+                String[] values = ((ILiteralNode)n).Value.Split(';');
                 // Keeps only the label of each term. Example: "Blue|1a;Red|2b" becomes "Blue;Red".
                 val = String.Join(";", values.Select(x => x.Split('|')[0]).ToArray());
             }
             else
             {
-                val = n.ToString();
+                val = ((ILiteralNode)n).Value;
             }
             return val;
         }

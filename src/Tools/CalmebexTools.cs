@@ -464,8 +464,8 @@ namespace Calmebex.ServiceLibrary.Tools
         public static bool isNumericLiteral(ILiteralNode l)
         {
             // An untyped literal counts as numeric if its value parses as a double under the
-            // current culture.
-            if (((Uri)l.DataType == null))
+            // current culture. Plain literals carry xsd:string since RDF 1.1.
+            if (((Uri)l.DataType == null) || l.DataType.AbsoluteUri.Equals(XmlSpecsHelper.XmlSchemaDataTypeString))
             {
                 try
                 {

@@ -113,7 +113,7 @@ namespace Microsoft.SharePoint
             fields.Add(field);
             return field.InternalName;
         }
-        internal void AddCopy(SPField field) { if (!Contains(field.Id)) fields.Add(field.CopyTo(this)); }
+        internal void AddCopy(SPField field) { if (!Contains(field.Id) && !fields.Any(f => f.InternalName == field.InternalName)) fields.Add(field.CopyTo(this)); }
         internal void Remove(SPField f) { fields.Remove(f); }
         public IEnumerator<SPField> GetEnumerator() { return fields.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
