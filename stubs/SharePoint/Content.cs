@@ -268,7 +268,6 @@ namespace Microsoft.SharePoint
         }
         public void Update() { ParentList.Fire(this, SPEventReceiverType.ItemUpdating, SPEventReceiverType.ItemUpdated); }
         public void SystemUpdate(bool incrementListItemVersion) { Update(); }
-        public void Delete() { ParentList.Fire(this, SPEventReceiverType.ItemDeleting, SPEventReceiverType.ItemDeleted); ParentList.items.Remove(this); }
     }
 
     public sealed class SPListItemCollection : IEnumerable<SPListItem>
@@ -289,8 +288,6 @@ namespace Microsoft.SharePoint
         public string Name { get; private set; }
         public string Url { get { return Item.ParentList.RootFolder.Url + "/" + Name; } }
         public Stream OpenBinaryStream() { return new MemoryStream(content, false); }
-        public byte[] OpenBinary() { return (byte[])content.Clone(); }
-        public void SaveBinary(byte[] data) { content = (byte[])data.Clone(); Item.Update(); }
     }
 
     public sealed class SPFileCollection : IEnumerable<SPFile>
@@ -526,7 +523,6 @@ namespace Microsoft.SharePoint
         public string Lists { get; set; }
         public string ViewFields { get; set; }
         public string Query { get; set; }
-        public uint RowLimit { get; set; }
     }
 
     public class SPSite : IDisposable
@@ -577,7 +573,7 @@ namespace Microsoft.SharePoint
     public sealed class SPAlert { }
 
     public enum SPEventReceiverStatus { Continue, CancelNoError, CancelWithError, CancelWithRedirectUrl }
-    public enum SPEventReceiverType { ItemAdding = 1, ItemUpdating = 2, ItemDeleting = 3, ItemCheckingIn = 4, ItemCheckingOut = 5, ItemUncheckingOut = 6, ItemAdded = 10001, ItemUpdated = 10002, ItemDeleted = 10003 }
+    public enum SPEventReceiverType { ItemAdding = 1, ItemUpdating = 2, ItemDeleting = 3, ItemCheckingIn = 4, ItemCheckingOut = 5, ItemUncheckingOut = 6, ItemAdded = 10001, ItemUpdated = 10002 }
 
     public sealed class SPEventReceiverDefinitionCollection
     {
@@ -602,15 +598,12 @@ namespace Microsoft.SharePoint
             List = list;
             ListItemId = itemId;
             BeforeUrl = fileName == null ? null : list.RootFolder.Url + "/" + fileName;
-            AfterUrl = BeforeUrl;
         }
         public SPList List { get; private set; }
         public string ListTitle { get { return List.Title; } }
         public int ListItemId { get; private set; }
         public SPListItem ListItem { get { return ListItemId == 0 ? null : List.GetItemById(ListItemId); } }
         public string BeforeUrl { get; private set; }
-        public string AfterUrl { get; private set; }
-        public Hashtable AfterProperties { get; } = new Hashtable();
         public SPEventReceiverStatus Status { get; set; }
         public string ErrorMessage { get; set; }
         public SPWeb Web { get { return List.ParentWeb; } }
@@ -631,7 +624,6 @@ namespace Microsoft.SharePoint
         public virtual void ItemUpdating(SPItemEventProperties properties) { }
         public virtual void ItemUpdated(SPItemEventProperties properties) { }
         public virtual void ItemDeleting(SPItemEventProperties properties) { }
-        public virtual void ItemDeleted(SPItemEventProperties properties) { }
         public virtual void ItemCheckingIn(SPItemEventProperties properties) { }
         public virtual void ItemCheckingOut(SPItemEventProperties properties) { }
         public virtual void ItemUncheckingOut(SPItemEventProperties properties) { }
@@ -642,8 +634,6 @@ namespace Microsoft.SharePoint
             {
                 case SPEventReceiverType.ItemUpdating: ItemUpdating(p); break;
                 case SPEventReceiverType.ItemUpdated: ItemUpdated(p); break;
-                case SPEventReceiverType.ItemDeleting: ItemDeleting(p); break;
-                case SPEventReceiverType.ItemDeleted: ItemDeleted(p); break;
             }
         }
     }

@@ -65,7 +65,7 @@ namespace Microsoft.SharePoint.Administration
 
     public sealed class SPFarm : SPPersistedObject
     {
-        private static SPFarm local = new SPFarm();
+        private static readonly SPFarm local = new SPFarm();
         private readonly Dictionary<Guid, SPPersistedObject> objects = new Dictionary<Guid, SPPersistedObject>();
 
         private SPFarm() { Id = Guid.NewGuid(); Services = new SPServiceCollection(); }
@@ -73,8 +73,6 @@ namespace Microsoft.SharePoint.Administration
         public SPServiceCollection Services { get; private set; }
         public IEnumerable<SPServiceProxy> ServiceProxies { get { return ObjectsOf<SPServiceProxy>(); } }
 
-        /// <summary>Stand-in only: throws the farm away and starts an empty one.</summary>
-        public static void Reset() { local = new SPFarm(); SPServiceApplicationProxyGroup.Default = new SPServiceApplicationProxyGroup(); }
 
         internal void Store(SPPersistedObject o)
         {
@@ -105,7 +103,6 @@ namespace Microsoft.SharePoint.Administration
         public SPService(string name, SPFarm farm) : base(name, farm) { }
         public SPServiceApplicationCollection Applications { get { return new SPServiceApplicationCollection(SPFarm.Local.ObjectsOf<SPServiceApplication>().Where(a => a.Service == this)); } }
         public IEnumerable<SPServiceInstance> Instances { get { return SPFarm.Local.ObjectsOf<SPServiceInstance>().Where(i => i.Service == this); } }
-        public IEnumerable<SPJobDefinition> JobDefinitions { get { return SPFarm.Local.ObjectsOf<SPJobDefinition>().Where(j => j.Service == this); } }
         public virtual SPAdministrationLink GetCreateApplicationLink(Type serviceApplicationType) { return null; }
         public virtual SPCreateApplicationOptions GetCreateApplicationOptions(Type serviceApplicationType) { return SPCreateApplicationOptions.None; }
     }
@@ -275,7 +272,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPServiceProxy() { }
         protected SPServiceProxy(string name, SPFarm farm) : base(name, farm) { }
-        public IEnumerable<SPServiceApplicationProxy> ApplicationProxies { get { return SPFarm.Local.ObjectsOf<SPServiceApplicationProxy>().Where(p => p.ServiceProxy == this); } }
     }
 
     public class SPIisWebServiceProxy : SPServiceProxy
@@ -296,8 +292,7 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPIisWebServiceApplicationProxy() { }
         protected SPIisWebServiceApplicationProxy(string name, SPIisWebServiceProxy serviceProxy, Uri serviceEndpointUri)
-            : base(name, serviceProxy) { ServiceEndpointUri = serviceEndpointUri; }
-        public Uri ServiceEndpointUri { get; private set; }
+            : base(name, serviceProxy) { }
 
         /// <summary>Opens "client.config" in the given folder as a WCF client configuration.</summary>
         protected Configuration OpenClientConfiguration(string path)
@@ -310,10 +305,9 @@ namespace Microsoft.SharePoint.Administration
     public sealed class SPServiceApplicationProxyGroup
     {
         private readonly List<SPServiceApplicationProxy> proxies = new List<SPServiceApplicationProxy>();
-        public static SPServiceApplicationProxyGroup Default { get; internal set; } = new SPServiceApplicationProxyGroup();
+        public static SPServiceApplicationProxyGroup Default { get; } = new SPServiceApplicationProxyGroup();
         public IEnumerable<SPServiceApplicationProxy> Proxies { get { return proxies.ToList(); } }
         public void Add(SPServiceApplicationProxy proxy) { if (!proxies.Contains(proxy)) proxies.Add(proxy); }
-        public void Remove(Guid id) { proxies.RemoveAll(p => p.Id == id); }
         public void Update() { }
     }
 }

@@ -41,10 +41,6 @@ namespace Microsoft.SharePoint
         {
             return group == null ? null : new SPServiceContext(group, subscriptionId);
         }
-        public static SPServiceContext GetContext(SPSite site)
-        {
-            return new SPServiceContext(SPServiceApplicationProxyGroup.Default, new SPSiteSubscriptionIdentifier(Guid.Empty));
-        }
         public SPServiceApplicationProxy GetDefaultProxy(Type proxyType)
         {
             return group.Proxies.FirstOrDefault(p => proxyType.IsInstanceOfType(p));

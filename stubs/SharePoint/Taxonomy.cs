@@ -54,7 +54,6 @@ namespace Microsoft.SharePoint.Taxonomy
         {
             return new TermCollection(AllTerms.Where(t => t.CustomProperties.ContainsKey(customPropertyName) && t.CustomProperties[customPropertyName] == customPropertyValue));
         }
-        public void CommitAll() { }
     }
 
     public sealed class Group : TaxonomyItem
