@@ -11,9 +11,9 @@ namespace Calmebex.Example
 {
     /// <summary>
     /// Does the host's part that SharePoint does when it loads this library: registers the farm
-    /// service and its instance on this server, creates and provisions the service application, hosts its WCF service the way
-    /// IIS does (from the .svc file in the install folder) and connects a proxy in the default
-    /// proxy group.
+    /// service and its instance on this server, creates and provisions the service application,
+    /// hosts its WCF service the way IIS does (from the .svc file in the install folder) and
+    /// connects a proxy in the default proxy group.
     /// </summary>
     public static class Host
     {
