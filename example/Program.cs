@@ -21,7 +21,7 @@ namespace Calmebex.Example
             Host.Start(type, url);
             CalmebexClient client = new CalmebexClient();
             Console.WriteLine("Store ready: " + client.IsCurrentReady());
-            client.LoadGraph(Path.GetFullPath(file), "ttl");
+            client.LoadGraph(Path.GetFullPath(file), Path.GetExtension(file).TrimStart('.'));
             foreach (Uri graph in client.ListGraphs())
             {
                 Console.WriteLine("Graph: " + graph);

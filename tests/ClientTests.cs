@@ -40,6 +40,19 @@ namespace Calmebex.Tests
             Assert.Equal(1, rs.Count);
             Assert.Equal("Alice", ((ILiteralNode)rs[0]["n"]).Value);
             Assert.Equal("", ((ILiteralNode)rs[0]["x"]).Value);
+
+            client.Insert("PREFIX t: <http://test.example/>", "t:dave t:name \"Dave\" .", G);
+            Assert.Equal(2, client.Sparql("SELECT ?n WHERE { GRAPH <" + G + "> { ?s <http://test.example/name> ?n } }").Count);
+        }
+
+        [Fact]
+        public void ExampleLoadsAnRdfXmlFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".rdf");
+            File.WriteAllText(file, "<?xml version=\"1.0\"?>\n<rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\" xmlns:owl=\"http://www.w3.org/2002/07/owl#\" xml:base=\"http://test.example/rdfxml\"><owl:Ontology rdf:about=\"http://test.example/rdfxml\"/></rdf:RDF>");
+            Assert.Equal(0, Calmebex.Example.Program.Main(new[] { "generic", Farm.StoreUrl, file }));
+            Assert.Contains(new Uri("http://test.example/rdfxml"), client.ListGraphs());
+            foreach (SPServiceApplication extra in farm.Application.Service.Applications.Where(a => a != farm.Application && a.Name == "CALMEBEX").ToList()) extra.Delete();
         }
 
         [Fact]

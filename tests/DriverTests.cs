@@ -98,7 +98,7 @@ namespace Calmebex.Tests
             Assert.IsType<GenericManager>(GenericManager.getQueryStorage("generic", Farm.StoreUrl + "/sparql"));
             Assert.IsType<GenericManager>(GenericManager.getQueryRawStorage(null, Farm.StoreUrl + "/sparql"));
 
-            new GenericManager(Farm.StoreUrl).Update("INSERT DATA { GRAPH <http://test.example/pp> { <http://test.example/pp> a <http://test.example/C> } }");
+            new PoolPartyManager(Farm.StoreUrl).Update("INSERT DATA { GRAPH <http://test.example/pp> { <http://test.example/pp> a <http://test.example/C> } }");
             IQueryableStorage pp = GenericManager.getQueryStorage("poolparty", Farm.StoreUrl + "/sparql");
             Assert.Equal(1, ((SparqlResultSet)pp.Query("SELECT * WHERE { GRAPH <http://test.example/pp> { ?s a ?c } }")).Count);
             Assert.Contains("http://test.example/pp", GenericManager.getQueryRawStorage("poolparty", Farm.StoreUrl + "/sparql").QueryRaw("SELECT * WHERE { GRAPH ?g { ?s a ?c } }").result);
@@ -125,6 +125,13 @@ namespace Calmebex.Tests
             Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Value == "42" && ((ILiteralNode)t.Object).DataType.AbsoluteUri == XmlSpecsHelper.XmlSchemaDataTypeInteger);
             Assert.Contains(loaded.Triples, t => t.Object.Equals(U("o")));
             Assert.Contains(new Uri(lit), m.ListGraphs());
+            Assert.Equal("de", ((ILiteralNode)((SparqlResultSet)m.Query("SELECT ?o WHERE { GRAPH <" + lit + "> { ?s <http://test.example/lang> ?o } }"))[0]["o"]).Language);
+
+            Triple absent = new Triple(U("s"), U("link"), U("absent"));
+            m.UpdateGraph(lit, null, new[] { Literals()[3], absent });
+            Assert.Equal(3, Count(m, lit));
+            m.UpdateGraph(lit, new[] { new Triple(nodes.CreateBlankNode(), U("link"), nodes.CreateBlankNode()) }, null);
+            WaitFor(() => Count(m, lit) == 4);
             Assert.True(m.IsReady);
         }
 
@@ -153,10 +160,10 @@ namespace Calmebex.Tests
             Assert.False(new CalmebexVirtuosoManager("http://127.0.0.1", "dba", "wrong").IsReady);
             string g = "http://test.example/virtuoso-direct";
             m.DeleteGraph(g);
-            m.UpdateGraph(g, Literals(), null);
+            m.UpdateGraph(g, Literals().Concat(new[] { new Triple(nodes.CreateBlankNode(), U("link"), U("o")) }), null);
             Graph loaded = new Graph();
             m.LoadGraph(loaded, g);
-            Assert.Equal(4, loaded.Triples.Count);
+            Assert.Equal(5, loaded.Triples.Count);
             Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Language == "de");
             Assert.Contains(new Uri(g), m.ListGraphs());
         }
@@ -176,6 +183,11 @@ namespace Calmebex.Tests
                 Assert.Equal(new[] { "http://test.example/off" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));
                 Assert.Equal(new[] { "http://test.example/on" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> ?f FILTER (?f = true) } }"));
                 Assert.Equal(new[] { "http://test.example/off" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/n> ?n FILTER (?n > 5 && !(?n = 6)) } }"));
+                Assert.Equal(XmlSpecsHelper.XmlSchemaDataTypeBoolean, ((ILiteralNode)s.Sparql("SELECT ?f WHERE { GRAPH <" + g + "> { <http://test.example/on> <http://test.example/flag> ?f } }")[0]["f"]).DataType.AbsoluteUri);
+                Assert.Equal(2, s.Sparql("DESCRIBE <http://test.example/on> FROM <" + g + ">").Count);
+
+                s.Sparqlupdate("INSERT DATA { GRAPH <" + g + "> { <http://test.example/two> <http://test.example/n> 1 } } ; INSERT DATA { GRAPH <" + g + "> { <http://test.example/two> <http://test.example/n> 2 } }");
+                Assert.Equal(2, s.Sparql("SELECT ?n WHERE { GRAPH <" + g + "> { <http://test.example/two> <http://test.example/n> ?n } }").Count);
 
                 s.Sparqlupdate("DELETE DATA { GRAPH <" + g + "> { <http://test.example/off> <http://test.example/flag> false } }");
                 Assert.Empty(subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));

@@ -31,7 +31,8 @@ namespace Calmebex.Tests
 
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ontology.ttl");
             s.LoadGraph(file, "ttl");
-            Assert.Equal(2, s.Sparql("SELECT * WHERE { <http://ontology.example/pizza#Margherita> ?p ?o }").Count);
+            Assert.Contains(new Uri("http://ontology.example/pizza"), s.ListGraphs());
+            Assert.Equal(2, s.GetAllFactsForInstance(n.CreateUriNode(new Uri("http://ontology.example/pizza")), n.CreateUriNode(new Uri("http://ontology.example/pizza#Margherita"))).Count);
 
             s.Reinitialize();
             Assert.Empty(s.ListGraphs());

@@ -102,7 +102,8 @@ namespace Calmebex.Tests
             Assert.Equal(1, item["Individuals"]);
             Assert.Equal(9, item["Triples"]);
             Assert.Equal("not uploaded", item["Upload Status"]);
-            Assert.Contains("Turtle", (string)item["Ontology Language"]);
+            Assert.Contains("Turtle", (string)item["Syntax"]);
+            Assert.Null(item["Ontology Language"]);
 
             SPException refused = Assert.Throws<SPException>(() => Add(lib, "broken.ttl", "@prefix : <http://x/> .\n:a :b "));
             Assert.False(string.IsNullOrEmpty(refused.Message));

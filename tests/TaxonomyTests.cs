@@ -170,6 +170,16 @@ namespace Calmebex.Tests
         }
 
         [Fact]
+        public void DocumentListNamesWhatItDidNotFind()
+        {
+            TaxonomyField topic;
+            Documents(out topic);
+            CalmebexDocumentListPrinter printer = new CalmebexDocumentListPrinter { Options = "Chef;Docs\nTopic;Nope\nTopic;Docs;Elsewhere\nNoSuchColumn" };
+            printer.getHTML(PrinterTests.Results(new[] { "dish" }, new[] { "<http://test.example/Pizza>" }));
+            Assert.Equal(new[] { "The field 'Chef' was not found.", "The list 'Nope' was not found.", "The web 'Elsewhere' was not found.", "The field 'NoSuchColumn' was not found." }, printer.ErrorMessages.ToArray());
+        }
+
+        [Fact]
         public void DocumentListWithSubtermsAlsoFindsDocumentsOfChildTerms()
         {
             TaxonomyField topic;

@@ -34,6 +34,8 @@ namespace Calmebex.Tests
             d.RemoveAt(0);
             Assert.Equal(new[] { "c", "a", "z" }, d.Select(p => p.Key).ToArray());
             Assert.Throws<ArgumentException>(() => d.Insert(0, "a", 9));
+            Assert.Throws<ArgumentOutOfRangeException>(() => d.Insert(9, "x", 1));
+            Assert.False(d.ContainsKey("x"));
             System.Collections.Specialized.IOrderedDictionary plain = d;
             System.Collections.IDictionaryEnumerator e = plain.GetEnumerator();
             Assert.True(e.MoveNext());
@@ -65,6 +67,7 @@ namespace Calmebex.Tests
             string raw = "a\\ b\t\"c\"\n'd'\r\b\f";
             Assert.Equal("a\\\\ b\\t\\\"c\\\"\\n\\'d\\'\\r\\b\\f", CalmebexTools.escapeLiteral(raw));
             Assert.Equal(raw, CalmebexTools.unescapeLiteral(CalmebexTools.escapeLiteral(raw)));
+            Assert.Equal("C:\\new\\tools", CalmebexTools.unescapeLiteral(CalmebexTools.escapeLiteral("C:\\new\\tools")));
             NodeFactory f = new NodeFactory();
             Assert.True(CalmebexTools.isNumericLiteral(f.CreateLiteralNode("2.5", new Uri(XmlSpecsHelper.XmlSchemaDataTypeDouble))));
             Assert.False(CalmebexTools.isIntegerLiteral(f.CreateLiteralNode("2.5", new Uri(XmlSpecsHelper.XmlSchemaDataTypeDouble))));

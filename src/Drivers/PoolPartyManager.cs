@@ -53,7 +53,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
         /// </summary>
         /// <param name="SPARQLEndpointURL">The URL of the endpoint used for SPARQL queries</param>
         /// <param name="SPARQLUpdateEndpointURL">The URL of the endpoint used for SPARQLUpdate requests</param>
-        public PoolPartyManager(string SPARQLEndpointURL, string SPARQLUpdateEndpointURL) : base(SPARQLEndpointURL, SPARQLEndpointURL)
+        public PoolPartyManager(string SPARQLEndpointURL, string SPARQLUpdateEndpointURL) : base(SPARQLEndpointURL, SPARQLUpdateEndpointURL)
         {
         }
 

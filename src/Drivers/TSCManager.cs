@@ -168,8 +168,8 @@ namespace Calmebex.ServiceLibrary.Drivers {
     /// if a triple is added multiple times the resulting number should only have the triples contained ones (since a Graph is a list of sets).
     /// </summary>
     public override void UpdateGraph(string graphUri, IEnumerable<Triple> additions, IEnumerable<Triple> removals) {
-      // Null lists are skipped. Additions are sent before removals, each over its own socket
-      // connection.
+      // Null lists are skipped. Additions are sent before removals, additions over their own
+      // socket connection and removals through the update path.
       if (additions != null)
         updateTriples(true, graphUri, additions.GetEnumerator());
 
@@ -460,6 +460,13 @@ namespace Calmebex.ServiceLibrary.Drivers {
     /// sees the end of the data only when the connection closes in the finally block.
     /// </summary>
     private void updateTriples(bool addOrRemove, string graph, IEnumerator<Triple> triples) {
+      // The bulk socket only adds, so removals are sent as DELETE DATA through the update path.
+      if (!addOrRemove) {
+        StringBuilder lines = new StringBuilder();
+        while (triples.MoveNext()) lines.Append(tripleLine(triples.Current));
+        sendSparqlUpdateCommand("DELETE DATA { GRAPH <" + escapeIri(graph) + "> {\n" + lines + "} }");
+        return;
+      }
       Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
       // connect to ip
@@ -494,32 +501,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
             lastTripleWasRead = triples.MoveNext();
             if (!lastTripleWasRead)
               break;
-            Triple t = triples.Current;
-            // The subject is always wrapped in <>, whatever its node type.
-            builder.Append("<" + t.Subject.ToString() + "> ");
-            // for predicate we assume that it can not be a blank node
-            builder.Append("<" + t.Predicate.ToString() + "> ");
-            INode o = t.Object;
-            if (o is ILiteralNode) {
-
-              ILiteralNode l = (ILiteralNode)o;
-              string value = l.Value;
-              value = CalmebexTools.escapeLiteral(value);
-
-              // A datatype takes precedence over a language tag, and an empty language counts as
-              // none. Output is "v" ., "v"@lang . or "v"^^<dt> .
-              if (l.DataType == null) {
-                if (l.Language == null || l.Language.Equals("")) {
-                  builder.Append("\"" + value + "\" . \n");
-                } else {
-                  builder.Append("\"" + value + "\"@" + l.Language + " . \n");
-                }
-              } else {
-                builder.Append("\"" + value + "\"^^<" + l.DataType + "> . \n");
-              }
-
-            } else
-              builder.Append("<" + t.Object.ToString() + "> . \n");
+            builder.Append(tripleLine(triples.Current));
             recordsSent++;
           }
           // send the bulk of triples
@@ -533,6 +515,39 @@ namespace Calmebex.ServiceLibrary.Drivers {
       } finally {
         sender.Close();
       }
+    }
+
+    /// <summary>
+    /// One "&lt;s&gt; &lt;p&gt; object ." line of the wire format.
+    /// </summary>
+    private string tripleLine(Triple t) {
+      StringBuilder line = new StringBuilder();
+      // The subject is always wrapped in <>, whatever its node type.
+      line.Append("<" + t.Subject.ToString() + "> ");
+      // for predicate we assume that it can not be a blank node
+      line.Append("<" + t.Predicate.ToString() + "> ");
+      INode o = t.Object;
+      if (o is ILiteralNode) {
+
+        ILiteralNode l = (ILiteralNode)o;
+        string value = l.Value;
+        value = CalmebexTools.escapeLiteral(value);
+
+        // A tagged literal (datatype rdf:langString) keeps its language tag, and an empty
+        // language counts as none. Output is "v" ., "v"@lang . or "v"^^<dt> .
+        if (l.DataType == null || !String.IsNullOrEmpty(l.Language)) {
+          if (l.Language == null || l.Language.Equals("")) {
+            line.Append("\"" + value + "\" . \n");
+          } else {
+            line.Append("\"" + value + "\"@" + l.Language + " . \n");
+          }
+        } else {
+          line.Append("\"" + value + "\"^^<" + l.DataType + "> . \n");
+        }
+
+      } else
+        line.Append("<" + t.Object.ToString() + "> . \n");
+      return line.ToString();
     }
 
     /// <summary>

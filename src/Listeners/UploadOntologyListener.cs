@@ -203,7 +203,7 @@ namespace Calmebex.ServiceLibrary.Listeners {
             string doku = (metadata.documentation == null) ? "" : metadata.documentation;
             setProperty(item, "Documentation", doku);
             string syntax = (metadata.syntax == null) ? "" : metadata.syntax;
-            setProperty(item, "Ontology_x0020_Language", syntax);
+            setProperty(item, "Syntax", syntax);
             string title = (metadata.title == null) ? "" : metadata.title;
             setProperty(item, "Title", title);
             string version = (metadata.version == null) ? "" : metadata.version;

@@ -82,17 +82,17 @@ namespace Calmebex.ServiceLibrary.Rewriters
         }
 
         /// <summary>
-        /// The update text is parsed again before each rewriter. Only the first command is passed
-        /// on, so any later commands in the string are dropped after the first rewriter. Text that
-        /// fails to parse throws.
+        /// The update text is parsed again before each rewriter. Every command is rewritten, and
+        /// the rewritten commands follow one another, a line each (Virtuoso reads such a sequence,
+        /// and a ';' would end its SQL statement). Text that fails to parse throws.
         /// </summary>
         public string fireRewriters(string command)
         {
             var nQuery = command;
             foreach (var r in mRegisteredRewriters)
             {
-                var comm = new SparqlUpdateParser().ParseFromString(nQuery).Commands.ElementAt(0);
-                nQuery = r.rewrite(comm);
+                var comms = new SparqlUpdateParser().ParseFromString(nQuery).Commands;
+                nQuery = string.Join("\n", comms.Select(comm => r.rewrite(comm)));
             }
             return nQuery;
         }

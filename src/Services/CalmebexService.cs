@@ -134,6 +134,8 @@ namespace Calmebex.ServiceLibrary.Services
             if(res is SparqlResultSet)
             {
                 SparqlResultSet sprq_res = (SparqlResultSet)res;
+                if (sprq_res.ResultsType == SparqlResultsType.VariableBindings)
+                    sprq_res = Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().fireRewriters(sprq_res);
                 return CalmebexTools.rewriteUnboundVars(sprq_res);
             } else if(res is Graph)
             {

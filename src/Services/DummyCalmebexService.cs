@@ -96,7 +96,13 @@ namespace Calmebex.ServiceLibrary.Services {
         {
             this.initialize();
             Console.WriteLine("DUMMY-load: " + path);
-            mTripleStore.LoadFromFile(path);
+            // As before dotNetRDF 3, the loaded graph is named by its base URI (the file's @base,
+            // else the file's own URI).
+            Graph g = new Graph();
+            g.LoadFromFile(path);
+            Graph named = new Graph(new UriNode(g.BaseUri));
+            named.Merge(g);
+            mTripleStore.Add(named, true);
         }
 
         string ICalmebexService.GetCalmebexSAGUID() {

@@ -46,9 +46,9 @@ namespace Calmebex.ServiceLibrary.Services
     void Sparqlupdate(String commandText);
 
     /// <summary>
-    /// Without OperationContract this is not exposed as a WCF operation; it can only be called on
-    /// an implementation directly.
+    /// Inserts the triples, written with the given prefixes, into the graph.
     /// </summary>
+    [OperationContract]
     void Insert(string prefixes, string triples, string graph);
 
     // Tools

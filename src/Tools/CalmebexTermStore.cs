@@ -454,10 +454,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                     foreach (System.Guid guid in subTreeRoots)
                     {
                         SqlParameter paramTermId = new SqlParameter("@termId" + i, SqlDbType.UniqueIdentifier);
-                        // Every @termId parameter gets the given term's own id, not the id of the
-                        // root at the same position, so only the starting term's subtree is
-                        // searched here.
-                        paramTermId.Value = term.Id;
+                        paramTermId.Value = guid;
                         sqlCommand.Parameters.Add(paramTermId);
                         i++;
                     }

@@ -129,17 +129,11 @@ namespace Calmebex.ServiceLibrary.Tools
         
         public static string unescapeLiteral(string literalvalue)
         {
-            literalvalue = literalvalue.Replace("\\t", "\t");
-            literalvalue = literalvalue.Replace("\\n", "\n");
-            literalvalue = literalvalue.Replace("\\r", "\r");
-            literalvalue = literalvalue.Replace("\\b", "\b");
-            literalvalue = literalvalue.Replace("\\f", "\f");
-            literalvalue = literalvalue.Replace("\\\"", "\"");
-            literalvalue = literalvalue.Replace("\\'", "'");
-            // Handles the same eight sequences as escapeLiteral, with the doubled backslash
-            // replaced last.
-            literalvalue = literalvalue.Replace("\\\\", "\\");
-            return literalvalue;
+            return System.Text.RegularExpressions.Regex.Replace(literalvalue, "\\\\([\\\\tnrbf\"'])", m =>
+            {
+                string c = m.Groups[1].Value;
+                return c == "t" ? "\t" : c == "n" ? "\n" : c == "r" ? "\r" : c == "b" ? "\b" : c == "f" ? "\f" : c;
+            });
         }
          
 

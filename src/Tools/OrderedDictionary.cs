@@ -49,6 +49,7 @@ namespace Calmebex.ServiceLibrary.Tools
 
     public void Insert(int index, TKey key, TValue value)
     {
+      if (index < 0 || index > mKeys.Count) throw new ArgumentOutOfRangeException("index");
       mValues.Add(key, value);
       mKeys.Insert(index, key);
     }

@@ -6,7 +6,8 @@
 //   POST /management/getAllTriples   form "graph": one "s p o" line a triple (bare URIs,
 //                                    literals as "value"^^datatype, newlines as \n)
 //   TCP  port + 3                    bulk add: graph line, optional "Authorization:" line, then
-//                                    Turtle-style triple lines, until the connection closes
+//                                    Turtle-style triple lines (a blank node as <_:id>), until
+//                                    the connection closes; a bad connection is printed
 // Usage: TripleStore.exe PORT [USER:PASSWORD]  (with a user, requests need that Basic auth)
 using System;
 using System.Collections.Specialized;
@@ -15,6 +16,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using VDS.RDF;
@@ -137,21 +139,30 @@ class TripleStoreServer
     {
         using (client)
         {
-            string text = new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
-            string[] lines = text.Split('\n');
-            int first = 1;
-            if (lines.Length > 1 && lines[1].StartsWith("Authorization:"))
+            try
             {
-                first = 2;
-                if (expectedAuth != null && lines[1].Substring("Authorization:".Length).Trim() != expectedAuth) return;
+                string text = new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
+                string[] lines = text.Split('\n');
+                int first = 1;
+                if (lines.Length > 1 && lines[1].StartsWith("Authorization:"))
+                {
+                    first = 2;
+                    if (expectedAuth != null && lines[1].Substring("Authorization:".Length).Trim() != expectedAuth) return;
+                }
+                else if (expectedAuth != null) return;
+                Graph g = new Graph(new UriNode(new Uri(lines[0].Trim())));
+                // The caller writes a blank node as <_:id>.
+                string triples = Regex.Replace(string.Join("\n", lines.Skip(first)), "<(_:[^>]*)>", "$1");
+                new TurtleParser().Load(g, new StringReader(triples));
+                lock (storeLock)
+                {
+                    if (!store.HasGraph(g.Name)) store.Add(new Graph(g.Name));
+                    store[g.Name].Merge(g);
+                }
             }
-            else if (expectedAuth != null) return;
-            Graph g = new Graph(new UriNode(new Uri(lines[0].Trim())));
-            new TurtleParser().Load(g, new StringReader(string.Join("\n", lines.Skip(first))));
-            lock (storeLock)
+            catch (Exception e)
             {
-                if (!store.HasGraph(g.Name)) store.Add(new Graph(g.Name));
-                store[g.Name].Merge(g);
+                Console.WriteLine("Triple store: bulk: " + e.Message);
             }
         }
     }

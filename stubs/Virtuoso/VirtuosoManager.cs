@@ -103,9 +103,9 @@ namespace VDS.RDF.Storage
             List<Triple> all = triples.ToList();
             for (int i = 0; i < all.Count; i += 500)
             {
-                StringBuilder sb = new StringBuilder(verb + " DATA { GRAPH <" + graphUri + "> {\n");
+                StringBuilder sb = new StringBuilder(verb + " GRAPH <" + graphUri + "> {\n");
                 foreach (Triple t in all.Skip(i).Take(500)) sb.AppendLine(formatter.Format(t));
-                Update(sb.Append("} }").ToString());
+                Update(sb.Append("}").ToString());
             }
         }
 
@@ -124,13 +124,13 @@ namespace VDS.RDF.Storage
         {
             string name = g.Name != null ? g.Name.ToString() : g.BaseUri.AbsoluteUri;
             Update("CLEAR SILENT GRAPH <" + name + ">");
-            Modify("INSERT", name, g.Triples);
+            Modify("INSERT IN", name, g.Triples);
         }
 
         public override void UpdateGraph(string graphUri, IEnumerable<Triple> additions, IEnumerable<Triple> removals)
         {
-            if (removals != null) Modify("DELETE", graphUri, removals);
-            if (additions != null) Modify("INSERT", graphUri, additions);
+            if (removals != null) Modify("DELETE FROM", graphUri, removals);
+            if (additions != null) Modify("INSERT IN", graphUri, additions);
         }
         public override void UpdateGraph(Uri graphUri, IEnumerable<Triple> additions, IEnumerable<Triple> removals) { UpdateGraph(graphUri.AbsoluteUri, additions, removals); }
         public override void UpdateGraph(IRefNode graphName, IEnumerable<Triple> additions, IEnumerable<Triple> removals) { UpdateGraph(graphName.ToString(), additions, removals); }

@@ -38,7 +38,8 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
         SparqlQuery SPARQLRewriter.rewrite(SparqlQuery query)
         {
             GraphPattern p = query.RootGraphPattern;
-            rewriteTriplePatterns(p);
+            // DESCRIBE <iri> without WHERE has no pattern to rewrite.
+            if (p != null) rewriteTriplePatterns(p);
             return query;
         }
 
