@@ -166,6 +166,14 @@ namespace Calmebex.Tests
             Assert.Equal(5, loaded.Triples.Count);
             Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Language == "de");
             Assert.Contains(new Uri(g), m.ListGraphs());
+
+            // A tag and a type new to the store, after a tag was already read in this process.
+            string tag = "x-" + Guid.NewGuid().ToString("N").Substring(0, 8), type = "http://test.example/t" + Guid.NewGuid().ToString("N");
+            m.UpdateGraph(g, new[] { new Triple(U("s"), U("newlang"), nodes.CreateLiteralNode("Hund", tag)), new Triple(U("s"), U("newtype"), nodes.CreateLiteralNode("x", new Uri(type))) }, null);
+            loaded = new Graph();
+            m.LoadGraph(loaded, g);
+            Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Language == tag);
+            Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).DataType != null && ((ILiteralNode)t.Object).DataType.AbsoluteUri == type);
         }
 
         [Fact]

@@ -2,6 +2,8 @@
 // keeps the connector's name and constructor and hands every call on to a real Virtuoso server
 // through Debian's OpenLink.Data.Virtuoso ADO.NET provider (libvirtuoso5.5-cil): queries and
 // updates are sent as "SPARQL ..." statements, and result values are turned into dotNetRDF nodes.
+// Connections are not pooled: a pooled one keeps the language and datatype tables it read when it
+// opened, and would give a tag or type added later back as a plain literal.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -22,7 +24,7 @@ namespace VDS.RDF.Storage
 
         public VirtuosoManager(string server, int port, string db, string user, string password)
         {
-            connectionString = "Server=" + server + ":" + port + ";Database=" + db + ";uid=" + user + ";pwd=" + password + ";Charset=UTF-8";
+            connectionString = "Server=" + server + ":" + port + ";Database=" + db + ";uid=" + user + ";pwd=" + password + ";Charset=UTF-8;Pooling=false";
         }
 
         private T Run<T>(string sparql, Func<VirtuosoCommand, T> f)
