@@ -15,6 +15,7 @@ using VDS.RDF;
 using VDS.RDF.Parsing;
 using VDS.RDF.Query;
 using VDS.RDF.Storage;
+using VDS.RDF.Update;
 using Xunit;
 
 namespace Calmebex.Tests
@@ -51,10 +52,11 @@ namespace Calmebex.Tests
             GenericManager m = new GenericManager(Farm.StoreUrl);
             string g = "http://test.example/generic-direct";
             m.DeleteGraph(g);
-            m.UpdateGraph(g, Literals().Concat(new[] { new Triple(U("s"), nodes.CreateUriNode(new Uri(RdfSpecsHelper.RdfType)), U("C")) }), null);
+            m.UpdateGraph(g, Literals().Concat(new[] { new Triple(U("s"), nodes.CreateUriNode(new Uri(RdfSpecsHelper.RdfType)), U("C")), new Triple(nodes.CreateBlankNode(), U("link"), nodes.CreateBlankNode()) }), null);
             Graph loaded = new Graph();
             m.LoadGraph(loaded, g);
-            Assert.Equal(5, loaded.Triples.Count);
+            Assert.Equal(6, loaded.Triples.Count);
+            Assert.Contains(loaded.Triples, t => t.Subject is IBlankNode && t.Object is IBlankNode);
             Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Value == "it's \"quoted\" \\ and\nnew");
             Assert.Contains(loaded.Triples, t => t.Object is ILiteralNode && ((ILiteralNode)t.Object).Language == "de");
             Assert.Contains(new Uri(g), m.ListGraphs());
@@ -62,12 +64,16 @@ namespace Calmebex.Tests
             m.UpdateGraph(new Uri(g), null, Literals().Take(1));
             loaded = new Graph();
             m.LoadGraph(loaded, new Uri(g));
-            Assert.Equal(4, loaded.Triples.Count);
+            Assert.Equal(5, loaded.Triples.Count);
 
             Graph named = new Graph { BaseUri = new Uri("http://test.example/generic-saved") };
             named.Assert(Many(3));
             m.SaveGraph(named);
             Assert.Equal("3", ((ILiteralNode)((SparqlResultSet)m.Query("SELECT (COUNT(*) AS ?n) WHERE { GRAPH <http://test.example/generic-saved> { ?s ?p ?o } }"))[0]["n"]).Value);
+            named = new Graph { BaseUri = named.BaseUri };
+            named.Assert(Many(1));
+            m.SaveGraph(named);
+            Assert.Equal(1, Count(m, "http://test.example/generic-saved"));
             SPARQLResponse<string, string> raw = m.QueryRaw("SELECT ?s WHERE { GRAPH <http://test.example/generic-saved> { ?s ?p ?o } } LIMIT 1");
             Assert.StartsWith("application/sparql-results+xml", raw.contentType);
             Assert.Contains("http://test.example/s", raw.result);
@@ -88,6 +94,9 @@ namespace Calmebex.Tests
                 Assert.Equal(new[] { 300, 300, 50 }, rec.Bodies.Select(b => HttpUtility.ParseQueryString(b)["command"].Split('\n').Count(l => l.StartsWith("<http://test.example/s"))).ToArray());
                 Assert.All(rec.Bodies, b => Assert.StartsWith("INSERT DATA {\nGRAPH <http://test.example/batches> {", HttpUtility.ParseQueryString(b)["command"]));
             }
+            // Many SPARQL 1.1 endpoints answer a successful update with 204 No Content.
+            using (Recorder rec = new Recorder(18187, 204))
+                new GenericManager("http://127.0.0.1:18187").DeleteGraph("http://test.example/batches");
         }
 
         [Fact]
@@ -114,6 +123,10 @@ namespace Calmebex.Tests
             big.Assert(Many(2500));
             m.SaveGraph(big);
             WaitFor(() => Count(m, g) == 2500);
+            Graph small = new Graph { BaseUri = new Uri(g) };
+            small.Assert(Many(3));
+            m.SaveGraph(small);
+            WaitFor(() => Count(m, g) == 3);
 
             string lit = "http://test.example/tsc-literals";
             m.DeleteGraph(lit);
@@ -188,6 +201,8 @@ namespace Calmebex.Tests
                 s.Sparqlupdate("DROP SILENT GRAPH <" + g + ">");
                 s.Sparqlupdate("INSERT DATA { GRAPH <" + g + "> { <http://test.example/on> <http://test.example/flag> true . <http://test.example/off> <http://test.example/flag> false . <http://test.example/on> <http://test.example/n> 5 . <http://test.example/off> <http://test.example/n> 7 . } }");
                 Func<string, string[]> subjects = q => s.Sparql(q).Select(r => ((IUriNode)r["s"]).Uri.AbsoluteUri).ToArray();
+                // A readiness check of another store type leaves this store's rewriters in place.
+                Assert.True(s.IsReady(Farm.StoreUrl, "generic", "", ""));
                 Assert.Equal(new[] { "http://test.example/off" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));
                 Assert.Equal(new[] { "http://test.example/on" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> ?f FILTER (?f = true) } }"));
                 Assert.Equal(new[] { "http://test.example/off" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/n> ?n FILTER (?n > 5 && !(?n = 6)) } }"));
@@ -199,12 +214,41 @@ namespace Calmebex.Tests
 
                 s.Sparqlupdate("DELETE DATA { GRAPH <" + g + "> { <http://test.example/off> <http://test.example/flag> false } }");
                 Assert.Empty(subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));
+
+                // Several GRAPH blocks in one DATA command each reach their graph.
+                string h = g + "-2";
+                s.Sparqlupdate("DROP SILENT GRAPH <" + h + ">");
+                s.Sparqlupdate("INSERT DATA { GRAPH <" + g + "> { <http://test.example/both> <http://test.example/flag> false } GRAPH <" + h + "> { <http://test.example/both> <http://test.example/flag> false } }");
+                Assert.Equal(new[] { "http://test.example/both" }, subjects("SELECT ?s WHERE { GRAPH <" + g + "> { ?s <http://test.example/flag> false } }"));
+                Assert.Equal(new[] { "http://test.example/both" }, subjects("SELECT ?s WHERE { GRAPH <" + h + "> { ?s <http://test.example/flag> false } }"));
+                s.Sparqlupdate("DELETE DATA { GRAPH <" + g + "> { <http://test.example/both> <http://test.example/flag> false } GRAPH <" + h + "> { <http://test.example/both> <http://test.example/flag> false } }");
+                Assert.Empty(subjects("SELECT ?s WHERE { GRAPH ?g { ?s <http://test.example/flag> false } }"));
             }
             finally
             {
                 app.Delete();
                 Farm.UseGenericRewriters();
             }
+        }
+
+        [Fact]
+        public void VirtuosoRewriterLeavesAskAnswersAndNonBooleansAlone()
+        {
+            Calmebex.ServiceLibrary.Rewriters.SPARQLRewriter r = new Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter();
+            Assert.False(r.rewrite(new SparqlResultSet(false)).Result);
+
+            Graph g = new Graph();
+            g.Assert(new Triple(U("s"), U("label"), nodes.CreateLiteralNode("Katze", "de")));
+            g.Assert(new Triple(U("s"), U("n"), nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
+            g.Assert(new Triple(U("s"), U("flag"), nodes.CreateLiteralNode("false", new Uri(XmlSpecsHelper.XmlSchemaDataTypeBoolean))));
+            IGraph rewritten = r.rewrite(g);
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("Katze", "de")));
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("false", new Uri(Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT))));
+
+            // Triples outside a GRAPH block keep the standard form for the default graph.
+            Assert.Equal("INSERT DATA { <http://test.example/s> <http://test.example/flag> \"true\"^^<" + Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT + "> .  }",
+                r.rewrite(new SparqlUpdateParser().ParseFromString("INSERT DATA { <http://test.example/s> <http://test.example/flag> true }").Commands.First()));
         }
 
         private static int Count(IQueryableStorage m, string g)
@@ -219,12 +263,12 @@ namespace Calmebex.Tests
             Assert.True(condition());
         }
 
-        /// <summary>A store that answers 200 to everything and keeps the request bodies.</summary>
+        /// <summary>A store that answers one status (200 unless given) to everything and keeps the request bodies.</summary>
         private sealed class Recorder : IDisposable
         {
             private readonly HttpListener listener = new HttpListener();
             public readonly List<string> Bodies = new List<string>();
-            public Recorder(int port)
+            public Recorder(int port, int status = 200)
             {
                 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 listener.Start();
@@ -236,7 +280,7 @@ namespace Calmebex.Tests
                         {
                             HttpListenerContext c = listener.GetContext();
                             lock (Bodies) Bodies.Add(new StreamReader(c.Request.InputStream).ReadToEnd());
-                            c.Response.StatusCode = 200;
+                            c.Response.StatusCode = status;
                             c.Response.Close();
                         }
                     }

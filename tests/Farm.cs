@@ -51,11 +51,11 @@ namespace Calmebex.Tests
 
         /// <summary>
         /// The rewriter chain is process-wide, and a virtuoso service leaves its rewriter in it;
-        /// choosing the generic store clears it again for the hosted generic service.
+        /// a service set up for the generic store clears it again for the hosted generic service.
         /// </summary>
         public static void UseGenericRewriters()
         {
-            ((Calmebex.ServiceLibrary.Services.ICalmebexService)new Calmebex.ServiceLibrary.Services.CalmebexService()).IsReady(StoreUrl, "generic", "", "");
+            new Calmebex.ServiceLibrary.Services.CalmebexService().initializeForTesting("generic");
         }
 
         static Farm()

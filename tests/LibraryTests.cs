@@ -68,6 +68,8 @@ namespace Calmebex.Tests
             Initialize.initializeOntologyMetdataCT(site);
             Assert.Equal(fields, web.Fields.Count);
             Assert.Same(ct, web.ContentTypes["OntologyMetadata"]);
+            // A subsite reuses the type that its parent site holds.
+            Assert.Same(ct, ContentTypeTools.CreateSiteContentType(web.AddWeb("types", "Types"), "OntologyMetadata", SPBuiltInContentTypeId.Document, "CALMEBEX"));
 
             Initialize.deleteOntologyMetdataCT(site);
             Assert.DoesNotContain(web.Fields, f => f.Group == "CALMEBEX");
@@ -120,6 +122,18 @@ namespace Calmebex.Tests
                 item.Update();
             Assert.Equal("2.0", item["Ontology Version"]);
             Assert.Equal("not uploaded", item["Upload Status"]);
+
+            // A file that does not parse, or a .tbx vocabulary, leaves the metadata as it was, and
+            // later updates are still handled.
+            using (Upload.Post("pizza.ttl", "@prefix : <http://x/> .\n:a :b "))
+                item.Update();
+            SPListItem terms = Add(lib, "terms.tbx", "<martif/>");
+            using (Upload.Post("terms.tbx", "<martif/>"))
+                terms.Update();
+            Assert.Equal("2.0", item["Ontology Version"]);
+            using (Upload.Post("pizza.ttl", Pizza.Replace("\"1.0\"", "\"3.0\"")))
+                item.Update();
+            Assert.Equal("3.0", item["Ontology Version"]);
         }
 
         [Fact]
@@ -144,6 +158,13 @@ namespace Calmebex.Tests
                 new UploadOntologyListener().ItemUpdatingHandler(taken, true);
             Assert.Equal(SPEventReceiverStatus.CancelWithError, taken.Status);
             Assert.Equal("Cannot upload this ontology. An ontology with its ID 'http://ontology.example/pasta' is already uploaded.", taken.ErrorMessage);
+
+            // A .tbx vocabulary has no ontology metadata, so the store is left alone and the update goes on.
+            SPListItem terms = Add(lib, "terms.tbx", "<martif/>");
+            SPItemEventProperties tbx = new SPItemEventProperties(lib, terms.ID, "terms.tbx");
+            using (Upload.Post("terms.tbx", "<martif/>"))
+                new UploadOntologyListener().ItemUpdatingHandler(tbx, true);
+            Assert.Equal(SPEventReceiverStatus.Continue, tbx.Status);
 
             SPItemEventProperties other = new SPItemEventProperties(lib, item.ID, "pizza.ttl");
             UploadOntologyListener listener = new UploadOntologyListener();
@@ -226,6 +247,9 @@ namespace Calmebex.Tests
             job.Execute(Guid.Empty);
             Assert.Equal(progress, job.ReportedProgress);
             Assert.Equal("Drops every graph of the triple store and uploads again each ontology marked \"uploaded\".", job.Description);
+            // The timer service reads it outside any web request.
+            SPContext.Current = null;
+            Assert.Equal("Drops every graph of the triple store and uploads again each ontology marked \"uploaded\".", job.Description);
             Assert.Contains(new Uri("http://ontology.example/pizza"), client.ListGraphs());
         }
 
@@ -258,6 +282,7 @@ namespace Calmebex.Tests
 
             SPDocumentLibrary lib = Library("Deployed");
             SPListItem item = Add(lib, "pizza.ttl", Pizza);
+            Add(lib, "terms.tbx", "<martif/>");
             Assert.Contains(site, CalmebexTools.getAllSitesWithCT("OntologyMetadata"));
             Assert.DoesNotContain(item.File, CalmebexTools.getAllDeployedOntologies());
             item["Upload Status"] = "uploaded";

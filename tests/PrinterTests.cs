@@ -32,6 +32,12 @@ namespace Calmebex.Tests
         /// <summary>A result set read from SPARQL results XML, as the service hands it to a page.</summary>
         public static SparqlResultSet Results(string[] vars, params string[][] rows)
         {
+            return CalmebexTools.rewriteUnboundVars(Raw(vars, rows));
+        }
+
+        /// <summary>The same, with unbound (null) values left unbound.</summary>
+        public static SparqlResultSet Raw(string[] vars, params string[][] rows)
+        {
             string xml = "<?xml version=\"1.0\"?><sparql xmlns=\"http://www.w3.org/2005/sparql-results#\"><head>" + string.Concat(vars.Select(v => "<variable name=\"" + v + "\"/>")) + "</head><results>";
             foreach (string[] row in rows)
             {
@@ -49,13 +55,42 @@ namespace Calmebex.Tests
             }
             SparqlResultSet set = new SparqlResultSet();
             new SparqlXmlParser().Load(new VDS.RDF.Parsing.Handlers.ResultSetHandler(set), new StringReader(xml + "</results></sparql>"));
-            return CalmebexTools.rewriteUnboundVars(set);
+            return set;
         }
 
         private const string Int = "^^http://www.w3.org/2001/XMLSchema#integer";
         private const string Dec = "^^http://www.w3.org/2001/XMLSchema#decimal";
 
         private class SecondTable : CalmebexTablePrinter { }
+
+        /// <summary>Decorates a node with a row holding its text.</summary>
+        private class Echo : Calmebex.ServiceLibrary.QueryDecorators.CalmebexQueryDecorator
+        {
+            public Echo(params string[] vars) : base(vars.ToDictionary(v => v, v => "")) { }
+            protected override List<System.Data.DataRow> decorate(string var, INode n, Dictionary<string, string> options)
+            {
+                System.Data.DataTable t = new System.Data.DataTable();
+                t.Columns.Add("v");
+                return new List<System.Data.DataRow> { t.Rows.Add(((ILiteralNode)n).Value) };
+            }
+        }
+
+        /// <summary>Printers that show each cell's decoration after its value.</summary>
+        private class DecoratedTable : CalmebexTablePrinter
+        {
+            protected override string printNode(string var, INode dataNode, INode showNode, List<System.Data.DataRow> decoratedData)
+            {
+                return base.printNode(var, dataNode, showNode, decoratedData) + (decoratedData == null ? "" : "[" + decoratedData[0][0] + "]");
+            }
+        }
+
+        private class DecoratedList : CalmebexListPrinter
+        {
+            protected override string printNode(string var, INode dataNode, INode showNode, List<System.Data.DataRow> decoratedData)
+            {
+                return base.printNode(var, dataNode, showNode, decoratedData) + (decoratedData == null ? "" : "[" + decoratedData[0][0] + "]");
+            }
+        }
 
         [Fact]
         public void RegistryKeepsTheFirstPrinterOfAnIdAndHandsOutFreshInstances()
@@ -106,6 +141,10 @@ namespace Calmebex.Tests
             Assert.Contains("<th>person</th><th>city</th><th>label</th><th>n</th><th>d</th><th>plain</th></tr>", html);
             Assert.DoesNotContain("secret", html);
             Assert.Contains("<td>1,234,567</td><td>3.14</td><td>42.00</td>", html);
+            // A decimal literal's dot is read as a decimal point whatever the server's culture.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Contains("<td>1,234,567</td><td>3.14</td><td>42.00</td>", p.getHTML(rs));
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             Assert.Contains("<a href=\"" + X + "New_York%2C_NY\" >The Big Apple</a>", html);
             Assert.Contains("<a data=\"who;" + X + "people#Ada_Lovelace\" onclick=", html);
             Assert.Contains(">Ada Lovelace</a>", html);
@@ -118,6 +157,18 @@ namespace Calmebex.Tests
             SparqlResultSet rs = Results(new[] { "s", "tag" }, new[] { "b", "x" }, new[] { "a", "y" }, new[] { "a", "z" }, new[] { "a", "y" });
             string html = p.getHTML(rs);
             Assert.Contains("<tbody><tr class=\"even\"><td>a</td><td>y, z</td></tr><tr class=\"odd\"><td>b</td><td>x</td></tr></tbody>", html);
+
+            // Each merged row keeps the decoration of its own values.
+            string decorated = new DecoratedTable { Options = "!groupBy=?s", Decorator = new Echo("s") }.getHTML(rs);
+            Assert.Contains("<tbody><tr class=\"even\"><td>a[a]</td><td>y, z</td></tr><tr class=\"odd\"><td>b[b]</td><td>x</td></tr></tbody>", decorated);
+
+            // Decoration covers every variable even where the first row leaves the OPTIONAL ?s unbound.
+            Graph g = new Graph();
+            g.LoadFromString("<" + X + "r1> <" + X + "tag> \"x\" . <" + X + "r2> <" + X + "tag> \"y\" . <" + X + "r2> <" + X + "s> \"a\" .");
+            rs = (SparqlResultSet)new VDS.RDF.Query.LeviathanQueryProcessor(new VDS.RDF.Query.Datasets.InMemoryDataset(g)).ProcessQuery(new SparqlQueryParser().ParseFromString("SELECT ?s ?tag WHERE { ?r <" + X + "tag> ?tag OPTIONAL { ?r <" + X + "s> ?s } } ORDER BY ?tag"));
+            List<System.Data.DataRow>[,] cells = new Echo("tag").decorate(rs, null);
+            Assert.Equal("x", cells[0, 1][0][0]);
+            Assert.Equal("y", cells[1, 1][0][0]);
         }
 
         [Fact]
@@ -129,6 +180,9 @@ namespace Calmebex.Tests
             Assert.Contains("<li class=\"even\">one&nbsp;two</li>", new CalmebexListPrinter { Options = "!HideAllVariables=true" }.getHTML(rs));
             string grouped = new CalmebexListPrinter { Options = "!groupBy=?s" }.getHTML(Results(new[] { "s", "p" }, new[] { "one", "two" }, new[] { "one", "three" }));
             Assert.Contains("<li class=\"even\">one&nbsp;<span class=\"calmebex_qp_list_variable\">p</span>: two, &nbsp;three</li>", grouped);
+            string decorated = new DecoratedList { Options = "!groupBy=?s", Decorator = new Echo("s") }.getHTML(Results(new[] { "s", "p" }, new[] { "two", "x" }, new[] { "one", "y" }, new[] { "one", "z" }));
+            Assert.Contains("<li class=\"even\">one[one]&nbsp;", decorated);
+            Assert.Contains("<li class=\"odd\">two[two]&nbsp;", decorated);
         }
 
         [Fact]
@@ -155,6 +209,10 @@ namespace Calmebex.Tests
             string html = p.getHTML(rs);
             Assert.Contains("<th datatype=\"string\">__xvar__</th><th datatype=\"number\">north_east</th><th datatype=\"number\">south</th>", html);
             Assert.Contains("<tr class=\"even\"><td>2020/Q1</td><td>2</td><td>3</td></tr><tr class=\"odd\"><td>2021/Q1</td><td>1</td><td>4</td></tr>", html);
+
+            // A row whose axis or group is unbound (an OPTIONAL that did not match) is still pivoted.
+            html = new CalmebexGoogleColumnChartPrinter { Options = "!xAxis=?year\n!yAxis=?sales\n!groupBy=?region" }.getHTML(Raw(new[] { "year", "region", "sales" }, new[] { "2020", "north", "2" + Int }, new[] { "2020", null, "5" + Int }, new[] { null, "north", "7" + Int }));
+            Assert.Contains("<tbody><tr class=\"even\"><td></td><td>7</td><td></td></tr><tr class=\"odd\"><td>2020</td><td>2</td><td>5</td></tr></tbody>", html);
         }
     }
 }

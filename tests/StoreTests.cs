@@ -128,7 +128,7 @@ namespace Calmebex.Tests
             ICalmebexService s = Service("tsc", Farm.StoreUrl);
             string g = "http://test.example/facts";
             s.Sparqlupdate("DROP SILENT GRAPH <" + g + ">");
-            s.Insert("", "<http://test.example/a> <http://test.example/p> <http://test.example/b> . <http://test.example/a> <http://test.example/q> \"v\" . <http://test.example/c> <http://test.example/p> <http://test.example/a> .", g);
+            s.Insert("", "<http://test.example/a> <http://test.example/p> <http://test.example/b> . <http://test.example/a> <http://test.example/q> \"v\" . <http://test.example/c> <http://test.example/p> <http://test.example/a> . _:x <http://test.example/p> <http://test.example/a> .", g);
             IUriNode graph = nodes.CreateUriNode(new Uri(g)), a = nodes.CreateUriNode(new Uri("http://test.example/a"));
             Assert.Equal("http://test.example/p http://test.example/b", s.GetFactsForInstance(graph, a, nodes.CreateUriNode(new Uri("http://test.example/p"))).Single().ToString());
             Assert.Equal(2, s.GetAllFactsForInstance(graph, a).Count);

@@ -134,6 +134,7 @@ namespace Calmebex.Tests
             Assert.Equal(new GroupTreeNode(id), new GroupTreeNode(id));
             Assert.NotEqual(new TermSetTreeNode(id), new TermSetTreeNode(Guid.NewGuid()));
             Assert.Equal(new TermTreeNode(id, Guid.Empty), new TermTreeNode(id));
+            Assert.Equal(3, new HashSet<TreeNode> { new GroupTreeNode(id), new GroupTreeNode(id), new TermSetTreeNode(id), new TermSetTreeNode(id), new TermstoreTreeNode(id), new TermstoreTreeNode(id) }.Count);
             Assert.Equal("calmebex_termset", new TermSetTreeNode(id).addClass);
 
             FacetCategories facets = new FacetCategories("<FilterCategories><Category Type=\"Taxonomy\" MappedProperty=\"owstaxIdTopic\"/><Category Type=\"Date\" MappedProperty=\"Write\"/></FilterCategories>");
@@ -176,6 +177,12 @@ namespace Calmebex.Tests
             ms.Position = 0;
             Assert.Equal("sig", General.Security.License.Load(ms).Signature);
             Assert.Throws<FileNotFoundException>(() => General.Security.License.Load(file + ".missing"));
+
+            // The string form in another encoding reads as XML in that encoding.
+            System.Reflection.MethodInfo toText = typeof(General.Security.License).Assembly.GetType("General.IO.Serializer").GetMethods().Single(m => m.Name == "Save" && m.GetParameters().Last().ParameterType == typeof(Encoding)).MakeGenericMethod(typeof(General.Security.License));
+            string utf16 = (string)toText.Invoke(null, new object[] { license, Encoding.Unicode });
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-16\"?>", utf16);
+            Assert.Contains("<LicenseTerms>terms</LicenseTerms>", utf16);
         }
     }
 }

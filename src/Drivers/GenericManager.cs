@@ -297,8 +297,8 @@ namespace Calmebex.ServiceLibrary.Drivers {
                     graphUri = "http://example.com/graph" + DateTime.Now.Ticks;
                 }
             }
-            // Only inserts, so triples already in the target graph are kept and the graph is
-            // merged rather than replaced.
+            // The graph is replaced: what the target graph held before is dropped first.
+            DeleteGraph(graphUri);
             updateTriples(true, graphUri, g.Triples);
         }
 
@@ -478,10 +478,10 @@ namespace Calmebex.ServiceLibrary.Drivers {
             {
                 StreamReader reader = new StreamReader(httpresponse.GetResponseStream());
 
-                if (httpresponse.StatusCode != HttpStatusCode.OK)
+                if (httpresponse.StatusCode != HttpStatusCode.OK && httpresponse.StatusCode != HttpStatusCode.NoContent)
                 {
                     //If we get here then something has gone wrong
-                    //Response codes other than 200 OK are errors
+                    //Response codes other than 200 OK and 204 No Content are errors
                     //e.g. 403 Forbidden, 404 Not Found
                     throw new SPARQLException(httpresponse.StatusCode, reader.ReadToEnd());
                 }
@@ -577,7 +577,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
             foreach (Triple t in triples)
             {
                 StringBuilder newTriple = new StringBuilder();
-                newTriple.Append("<" + escapeIri(t.Subject.ToString()) + "> ");
+                newTriple.Append(t.Subject is IBlankNode ? t.Subject.ToString() + " " : "<" + escapeIri(t.Subject.ToString()) + "> ");
                 newTriple.Append("<" + escapeIri(t.Predicate.ToString()) + "> ");
 
                 if (t.Object is ILiteralNode)
@@ -612,8 +612,8 @@ namespace Calmebex.ServiceLibrary.Drivers {
                 else
                 {
 
-                    // Every non-literal object is written as an IRI.
-                    newTriple.Append("<" + escapeIri(t.Object.ToString()) + ">.\n");
+                    // A blank node keeps its _:label; every other non-literal object is an IRI.
+                    newTriple.Append(t.Object is IBlankNode ? t.Object.ToString() + ".\n" : "<" + escapeIri(t.Object.ToString()) + ">.\n");
                 }
 
                 currentCommand.Append(newTriple);

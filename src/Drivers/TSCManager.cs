@@ -83,7 +83,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
     }
 
     public override bool DeleteSupported {
-      get { return false; }
+      get { return true; }
     }
 
     public override void Dispose() {
@@ -160,7 +160,8 @@ namespace Calmebex.ServiceLibrary.Drivers {
         graphUri = graphUriNode.Uri.AbsoluteUri;
       }
 
-      // add the triples
+      // replace the graph: drop what it held, then add the triples
+      DeleteGraph(graphUri);
       updateTriples(true, graphUri, g.Triples.GetEnumerator());
     }
 
@@ -469,22 +470,22 @@ namespace Calmebex.ServiceLibrary.Drivers {
       }
       Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-      // connect to ip
-      IPAddress[] iPs = Dns.GetHostAddresses(mBulkUpdateUrl.Host);
-      // Only IPv4 addresses are used. First throws InvalidOperationException if the host resolves
-      // to no IPv4 address.
-      AddressFamily usedIPProt = AddressFamily.InterNetwork;
-
-      sender.Connect(iPs.First(x => x.AddressFamily == usedIPProt), mBulkUpdateUrl.Port);
-      // Basic Authentication
-      string auth = "";
-      if (!mUser.Equals("")) {
-        string authInfo = mUser + ":" + mPass;
-        byte[] bytesAuthInfo = System.Text.ASCIIEncoding.ASCII.GetBytes(authInfo);
-        auth = "Authorization: Basic " + Convert.ToBase64String(bytesAuthInfo) + "\n";
-      }
-
       try {
+        // connect to ip
+        IPAddress[] iPs = Dns.GetHostAddresses(mBulkUpdateUrl.Host);
+        // Only IPv4 addresses are used. First throws InvalidOperationException if the host resolves
+        // to no IPv4 address.
+        AddressFamily usedIPProt = AddressFamily.InterNetwork;
+
+        sender.Connect(iPs.First(x => x.AddressFamily == usedIPProt), mBulkUpdateUrl.Port);
+        // Basic Authentication
+        string auth = "";
+        if (!mUser.Equals("")) {
+          string authInfo = mUser + ":" + mPass;
+          byte[] bytesAuthInfo = System.Text.ASCIIEncoding.ASCII.GetBytes(authInfo);
+          auth = "Authorization: Basic " + Convert.ToBase64String(bytesAuthInfo) + "\n";
+        }
+
         String setupInfo = graph + "\n";
         setupInfo += auth;
 

@@ -161,7 +161,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
 
 
                     // create metadata object
-                    Tools.OntologyMetadata om = new OntologyMetadata(file);
+                    Tools.OntologyMetadata om;
+                    using (file) om = new OntologyMetadata(file);
 
                     // Allows the write without form digest validation. It is reset after
                     // SystemUpdate; if an exception is thrown first, it stays set until the web is
@@ -250,8 +251,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
             // Have to make sure it actually is an ontology
             checkForValidOntology(properties, out om, out fsc);
             // No posted file content, for example a property-only edit, means there is nothing to
-            // re-read.
-            if (fsc.ToString().Equals("")) return;
+            // re-read; nor is there without metadata (a .tbx file, or a file that did not parse).
+            if (fsc.ToString().Equals("") || om == null) return;
 
             using (SPWeb web = properties.OpenWeb()) {
                 SPList list = web.Lists[properties.ListTitle];
@@ -296,7 +297,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
                 return;
             }
 
-            if (doUpdateTriplestore) updateTriplestore(properties, om, fileStringContent);
+            // A .tbx vocabulary yields no metadata and leaves the triplestore alone.
+            if (doUpdateTriplestore && om != null) updateTriplestore(properties, om, fileStringContent);
         }
 
         /// <summary>
@@ -333,8 +335,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
                     // During ItemUpdating the stored file is still the previous version, so om
                     // describes the old ontology.
                     Stream file2 = file.OpenBinaryStream();
-                    Tools.OntologyMetadata om = new OntologyMetadata(file2);
-                    file2.Close();
+                    Tools.OntologyMetadata om;
+                    using (file2) om = new OntologyMetadata(file2);
                     // resolve the service application of the current context
                     SPServiceContext context = SPServiceContext.Current;
                     CalmebexClient client = new CalmebexClient(context);

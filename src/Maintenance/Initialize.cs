@@ -64,7 +64,9 @@ namespace Calmebex.ServiceLibrary.Maintenance
             // This indexer returns null when initializeOntologyMetdataCT did not create the type
             // on the root web.
             docLib.ContentTypes.Add(web.ContentTypes["OntologyMetadata"]);
-            docLib.ContentTypes["OntologyMetadata"].ReadOnly = true;
+            SPContentType listContentType = docLib.ContentTypes["OntologyMetadata"];
+            listContentType.ReadOnly = true;
+            listContentType.Update();
 
             // remove default content type
             docLib.ContentTypes[firstDocCT].Hidden = true;

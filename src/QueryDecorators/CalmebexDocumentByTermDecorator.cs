@@ -83,14 +83,14 @@ namespace Calmebex.ServiceLibrary.QueryDecorators
                 wssIdsList.AddRange(ids);
                 if (includeSubterms)
                 {
-                    // Sub-terms found in other term sets are resolved too, still with the parent
-                    // term's term-set ID, and they can repeat IDs already collected, which
-                    // Distinct removes below.
+                    // Sub-terms found in other term sets are resolved too, each with its own
+                    // term-set ID, and they can repeat IDs already collected, which Distinct
+                    // removes below.
                     CalmebexTermStore.getMultiSubtrees(term, delegate (List<string> subtreeIds)
                     {
                         foreach (string guid in subtreeIds)
                         {
-                            ids = TaxonomyField.GetWssIdsOfTerm(SPContext.Current.Site, this.mTermStore.Id, term.TermSet.Id, new Guid(guid), includeSubterms, 1000);
+                            ids = TaxonomyField.GetWssIdsOfTerm(SPContext.Current.Site, this.mTermStore.Id, this.mTermStore.GetTerm(new Guid(guid)).TermSet.Id, new Guid(guid), includeSubterms, 1000);
                             wssIdsList.AddRange(ids);
                         }
                     });
@@ -120,7 +120,7 @@ namespace Calmebex.ServiceLibrary.QueryDecorators
             SPSiteDataQuery sq = new SPSiteDataQuery();
             // Searches every web in the site collection, but only lists built on template 101
             // (document libraries).
-            sq.Webs = "<Webs Scope=\"SiteCollection\">";
+            sq.Webs = "<Webs Scope=\"SiteCollection\" />";
             sq.Lists = "<Lists ServerTemplate=\"101\" />";
             string fieldsToReturn = "<FieldRef Name=\"FileRef\" /><FieldRef Name=\"Title\" /><FieldRef Name=\"FileLeafRef\" />";
             if (options != null)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using VDS.RDF;
 using VDS.RDF.Query;
 
@@ -29,9 +30,9 @@ namespace Calmebex.ServiceLibrary.QueryDecorators
         public List<DataRow>[,] decorate(SparqlResultSet resultSet, Dictionary<string, string> options)
         {
             int rows = resultSet.Count;
-            // The column count comes from the first result. Later results are indexed by their
-            // position in resultSet.Variables.
-            int cols = (rows > 0) ? resultSet[0].Count : 0;
+            // One column for each of resultSet.Variables, whatever the first result binds; results
+            // are indexed by their position there.
+            int cols = (rows > 0) ? resultSet.Variables.Count() : 0;
             List<DataRow>[,] result = new List<DataRow>[rows, cols];
 
 

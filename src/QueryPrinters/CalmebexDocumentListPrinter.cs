@@ -443,8 +443,11 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
         private void requestListField(String displayName, String listName, String webName)
         {
-            // Matches the web by exact, case-sensitive title; the first match wins.
-            SPWeb web = webName == null ? SPContext.Current.Web : SPContext.Current.Site.AllWebs.FirstOrDefault(x => x.Title.Equals(webName));
+            // Matches the web by exact, case-sensitive title; the first match wins. Every other web
+            // opened while looking is disposed; the match stays open, since its fields are used
+            // when the rows are printed.
+            SPWeb web = webName == null ? SPContext.Current.Web : null;
+            if (webName != null) foreach (SPWeb w in SPContext.Current.Site.AllWebs) { if (web == null && w.Title.Equals(webName)) web = w; else w.Dispose(); }
             String errMsg;
             if (web == null)
             {

@@ -67,10 +67,10 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
             List<DataRow>[,] decoratedData = null;
 
-            if (Decorator != null)
+            if (Decorator != null && mGroupByVariables == null)
             {
-                // Decoration is computed on the ungrouped set, but it is indexed by [row, column]
-                // of whichever set gets printed.
+                // Decoration is indexed by [row, column] of whichever set gets printed, so merged
+                // rows are decorated after merging, below.
                 decoratedData = Decorator.decorate(resultSet, null);
             }
 
@@ -78,6 +78,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             {
                 var sparqlResultSetExtended = new SparqlResultSetExtended(resultSet);
                 var newSet = sparqlResultSetExtended.mergeResults(mGroupByVariables);
+                // Each merged row is decorated by the first value of each variable.
+                if (Decorator != null) decoratedData = Decorator.decorate(new SparqlResultSet(newSet.Select(r => (ISparqlResult)new SparqlResult(r.Keys.Select(v => new KeyValuePair<string, INode>(v, r.First(v)))))), null);
                 printContent(newSet, maxNumberOfResults, sb, decoratedData);
             }
             else

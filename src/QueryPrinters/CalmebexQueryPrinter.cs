@@ -156,9 +156,9 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                     }
                     else
                     {
-                        // Parsing uses the current culture, while the "N" format shows two
-                        // decimals, so 3.14159 displays as "3.14" in en-US.
-                        double d = double.Parse(lit.Value);
+                        // The lexical form is parsed with the invariant culture, while the "N"
+                        // format shows two decimals, so 3.14159 displays as "3.14" in en-US.
+                        double d = double.Parse(lit.Value, System.Globalization.CultureInfo.InvariantCulture);
                         str += d.ToString("N",
                             System.Globalization.CultureInfo.CurrentUICulture);
                     }

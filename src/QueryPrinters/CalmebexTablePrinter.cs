@@ -47,10 +47,10 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
             List<DataRow>[,] decoratedData = null;
 
-            if (Decorator != null)
+            if (Decorator != null && mGroupByVariables == null)
             {
-                // Decoration is built from the unmerged result set, while it is indexed by the row
-                // counter of the set that is actually printed.
+                // Decoration is indexed by the row counter of the set that is actually printed, so
+                // merged rows are decorated after merging, below.
                 decoratedData = Decorator.decorate(resultSet, null);
             }
 
@@ -82,6 +82,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             {
                 var sparqlResultSetExtended = new SparqlResultSetExtended(resultSet);
                 var newSet = sparqlResultSetExtended.mergeResults(mGroupByVariables);
+                // Each merged row is decorated by the first value of each variable.
+                if (Decorator != null) decoratedData = Decorator.decorate(new SparqlResultSet(newSet.Select(r => (ISparqlResult)new SparqlResult(r.Keys.Select(v => new KeyValuePair<string, INode>(v, r.First(v)))))), null);
                 printContent(newSet, maxNumberOfResults, decoratedData, sb);
             }
             else

@@ -112,7 +112,7 @@ namespace Calmebex.ServiceLibrary.Rewriters
         /// <summary>
         /// Joins the first node of each variable with '/': URIs contribute their guessed local
         /// name, and literals their value; [2020, uri#A] gives "2020/A". Other node kinds and
-        /// unbound variables are skipped, and if none match, Substring(1) on "" throws.
+        /// unbound variables are skipped, and if none match, the key is "".
         /// </summary>
         private static string getValuesFromVariables(string[] axis, SparqlResultExtended r)
         {
@@ -129,7 +129,7 @@ namespace Calmebex.ServiceLibrary.Rewriters
                     xs += "/" + ((ILiteralNode)vx).Value;
                 }
             }
-            return xs.Substring(1); //remove /
+            return xs.Length == 0 ? xs : xs.Substring(1); //remove /
         }
 
         /// <summary>

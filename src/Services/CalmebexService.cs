@@ -72,24 +72,28 @@ namespace Calmebex.ServiceLibrary.Services
 
         }
 
-        private IUpdateableStorage getManager(String triplestoreType, String url, String user, String pass)
+        /// <summary>
+        /// Sets the process-wide rewriter chain for the store type, unless only a readiness check
+        /// asks (setRewriters false).
+        /// </summary>
+        private IUpdateableStorage getManager(String triplestoreType, String url, String user, String pass, bool setRewriters = true)
         {
             if (triplestoreType == null || triplestoreType.Equals("") || triplestoreType.ToLower().Equals("generic"))
             {
-                Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
+                if (setRewriters) Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
                 return new GenericManager(url);
 
             }
             if (triplestoreType.ToLower().Equals("tsc"))
             {
-                Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
+                if (setRewriters) Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
                 return new TSCManager(url, user, pass);
 
             }
             if (triplestoreType.ToLower().Equals("virtuoso"))
             {
-                Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
-                Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().addRewriter(new VirtuosoRewriter());
+                if (setRewriters) Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().clearAllRewriters();
+                if (setRewriters) Calmebex.ServiceLibrary.Rewriters.SPARQLRewriterManager.getManager().addRewriter(new VirtuosoRewriter());
                 return new CalmebexVirtuosoManager(url, user, pass);
 
             }
@@ -300,7 +304,7 @@ namespace Calmebex.ServiceLibrary.Services
         List<IUriNode> ICalmebexService.GetAllInstancesRelatedToMe(IUriNode graph, IUriNode instance)
         {
             List<IUriNode> facts = new List<IUriNode>();
-            String query = "SELECT ?s FROM <" + graph.Uri + "> WHERE { ?s ?p <" + instance.Uri + "> . }";
+            String query = "SELECT ?s FROM <" + graph.Uri + "> WHERE { ?s ?p <" + instance.Uri + "> . FILTER (isURI(?s)) }";
             SparqlResultSet rs = ((ICalmebexService)this).Sparql(query);
             foreach (SparqlResult sr in rs)
             {
@@ -337,8 +341,8 @@ namespace Calmebex.ServiceLibrary.Services
 
         Boolean ICalmebexService.IsReady(String url, String triplestoreType, String user, String pass)
         {
-            IUpdateableStorage manager = getManager(triplestoreType, url, user, pass);
-            return manager.IsReady;
+            using (IUpdateableStorage manager = getManager(triplestoreType, url, user, pass, false))
+                return manager.IsReady;
 
         }
 
@@ -349,7 +353,7 @@ namespace Calmebex.ServiceLibrary.Services
 
         public void initializeForTesting(String triplestoreType, String url, String user, String pass)
         {
-            IUpdateableStorage manager = getManager(triplestoreType, url, "", "");
+            IUpdateableStorage manager = getManager(triplestoreType, url, user, pass);
             mStorageProvider = manager;
             mQueryableStorage = manager;
             mUpdateableStorage = manager;

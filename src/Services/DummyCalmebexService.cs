@@ -154,14 +154,13 @@ namespace Calmebex.ServiceLibrary.Services {
         List<IUriNode> ICalmebexService.GetAllInstancesRelatedToMe(IUriNode graph, IUriNode instance) {
             List<IUriNode> returnList = new List<IUriNode>();
 
-            SparqlParameterizedString query = new SparqlParameterizedString("SELECT ?s FROM @graph WHERE { ?s ?p @instance . }");
+            // isURI keeps only URI subjects, so the cast below holds for every row.
+            SparqlParameterizedString query = new SparqlParameterizedString("SELECT ?s FROM @graph WHERE { ?s ?p @instance . FILTER (isURI(?s)) }");
             query.SetUri("graph", graph.Uri);
             query.SetUri("instance", instance.Uri);
             SparqlResultSet results = ((ICalmebexService)this).Sparql(query.ToString());
 
             foreach (SparqlResult r in results) {
-                // Subjects that are blank nodes would fail this cast, since the query does not
-                // filter on isURI.
                 UriNode node = (UriNode)r["s"];
                 returnList.Add(node);
             }

@@ -25,9 +25,9 @@ namespace Calmebex.ServiceLibrary.TimerJobs
         {
             get
             {
-                // Reads the web language from SPContext.Current, so this needs a request context
-                // and has none inside the timer service.
-                return SPUtility.GetLocalizedString("$Resources:calmebex_job_sync_all_desc", "Calmebex_ServiceApplication",SPContext.Current.Web.Language);
+                // Reads the web language from SPContext.Current inside a request; outside one, as in
+                // the timer service, the thread's UI language is used.
+                return SPUtility.GetLocalizedString("$Resources:calmebex_job_sync_all_desc", "Calmebex_ServiceApplication", SPContext.Current != null ? SPContext.Current.Web.Language : (uint)System.Threading.Thread.CurrentThread.CurrentUICulture.LCID);
             }
         }
 

@@ -61,8 +61,8 @@ namespace Calmebex.ServiceLibrary.Tools
                 using (SqlConnection conn = new SqlConnection(db.DatabaseConnectionString))
                 {
                     // Every token must appear somewhere in the same label; the tokens are joined
-                    // with AND. If the tokenizer yields no tokens, the WHERE clause is left empty
-                    // and the SQL is invalid.
+                    // with AND. If the tokenizer yields no tokens, nothing matches and no SQL is
+                    // sent.
                     string where = "";
                     IEnumerable<string> tokens = tokenizer.tokenize(substring);
                     int i = 0;
@@ -75,6 +75,7 @@ namespace Calmebex.ServiceLibrary.Tools
                         where = where + "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                         i++;
                     }
+                    if (i == 0) return;
 
                     // Placeholder {1} adds the default-label filter to the join, and {2} inserts
                     // TOP n only when a limit of zero or more is given.
@@ -176,6 +177,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                         where = where + "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                         i++;
                     }
+                    if (i == 0) return;
 
                     string sql = String.Format(@"SELECT {2} t.UniqueId FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id {1} AND l.LCID = @lcid
@@ -289,6 +291,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                         where = where + "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                         i++;
                     }
+                    if (i == 0) return;
 
                     string sql = String.Format(@"SELECT {2} t.UniqueId FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id {1} AND l.LCID = @lcid
@@ -420,6 +423,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                         where = where + "upper(l.Label) LIKE upper(@searchterm" + i + ")";
                         i++;
                     }
+                    if (i == 0) return;
 
                     // A path is a backslash-separated list of internal ids, and the three LIKE
                     // forms match a root at the start, in the middle and at the end of the path.
@@ -427,7 +431,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                     // "3\42" all match.
                     string sql = String.Format(@"SELECT {2} t.UniqueId FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id {1} AND l.LCID = @lcid
-JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND (m.Path LIKE (SELECT CONVERT(varchar(8), Id)+'\%' FROM dbo.ECMTerm WHERE {3}) OR m.Path LIKE (SELECT '%\'+CONVERT(varchar(8), Id)+'\%' FROM dbo.ECMTerm WHERE {3}) OR m.Path LIKE (SELECT '%\'+CONVERT(varchar(8), Id) FROM dbo.ECMTerm WHERE {3}))
+JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND EXISTS (SELECT r.Id FROM dbo.ECMTerm r WHERE ({3}) AND (m.Path LIKE CONVERT(varchar(8), r.Id)+'\%' OR m.Path LIKE '%\'+CONVERT(varchar(8), r.Id)+'\%' OR m.Path LIKE '%\'+CONVERT(varchar(8), r.Id)))
 WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit > -1) ? "TOP " + limit : "", termIdWhere);
 
                     SqlCommand sqlCommand = new SqlCommand(sql, conn);
@@ -507,9 +511,9 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
                 i++;
             }
 
-            // With showOnlyUsed, the inner join to ECMUsedTerms drops terms that have no usage
-            // rows.
-            string usedTermSql = (showOnlyUsed) ? " JOIN dbo.ECMUsedTerms usedTerms ON usedTerms.TermId = l.TermId" : "";
+            // With showOnlyUsed, the inner join to the distinct ECMUsedTerms ids drops terms that
+            // have no usage rows, and a term used several times still gives one row a label.
+            string usedTermSql = (showOnlyUsed) ? " JOIN (SELECT DISTINCT TermId FROM dbo.ECMUsedTerms) usedTerms ON usedTerms.TermId = l.TermId" : "";
 
             // Rows are ordered so that default labels come first, then labels where the first
             // token appears earlier, then shorter labels. This order decides which terms reach the
@@ -518,7 +522,7 @@ WHERE {0}", where, (defaultOnly) ? "AND l.IsDefault = @isDefault" : "", (limit >
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id 
 JOIN dbo.ECMTermLabel l2 ON l.TermId = l2.TermId AND l2.IsDefault = 1
-JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND (m.Path LIKE (SELECT CONVERT(varchar(8), Id)+'\%' FROM dbo.ECMTerm WHERE {2}) OR m.Path LIKE (SELECT '%\'+CONVERT(varchar(8), Id)+'\%' FROM dbo.ECMTerm WHERE {2}) OR m.Path LIKE (SELECT '%\'+CONVERT(varchar(8), Id) FROM dbo.ECMTerm WHERE {2}))
+JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND EXISTS (SELECT r.Id FROM dbo.ECMTerm r WHERE ({2}) AND (m.Path LIKE CONVERT(varchar(8), r.Id)+'\%' OR m.Path LIKE '%\'+CONVERT(varchar(8), r.Id)+'\%' OR m.Path LIKE '%\'+CONVERT(varchar(8), r.Id)))
 LEFT JOIN dbo.ECMTermDescription d ON l.TermId = d.TermId
 LEFT JOIN dbo.ECMTermProperty p ON l.TermId = p.TermId AND p.PropertyName = '{3}'
 {4}
@@ -575,7 +579,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
                 i++;
             }
 
-            string usedTermSql = (showOnlyUsed) ? " JOIN dbo.ECMUsedTerms usedTerms ON usedTerms.TermId = l.TermId" : "";
+            string usedTermSql = (showOnlyUsed) ? " JOIN (SELECT DISTINCT TermId FROM dbo.ECMUsedTerms) usedTerms ON usedTerms.TermId = l.TermId" : "";
 
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id 
@@ -619,7 +623,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
         /// <param name="showOnlyUsed">If true, terms with a frequency below 1 are not returned.</param>
         public static List<MatchingTerm> GetTermsAndSynonyms(TermSet termSet, string substring, int limit, Tokenizer tokenizer, bool showOnlyUsed)
         {
-            string usedTermSql = (showOnlyUsed) ? " JOIN dbo.ECMUsedTerms usedTerms ON usedTerms.TermId = l.TermId" : "";
+            string usedTermSql = (showOnlyUsed) ? " JOIN (SELECT DISTINCT TermId FROM dbo.ECMUsedTerms) usedTerms ON usedTerms.TermId = l.TermId" : "";
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id 
 JOIN dbo.ECMTermLabel l2 ON l.TermId = l2.TermId AND l2.IsDefault = 1
@@ -656,7 +660,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
         /// <param name="showOnlyUsed">If true, terms with a frequency below 1 are not returned.</param>
         public static List<MatchingTerm> GetTermsAndSynonyms(TermStore termStore, string substring, int limit, Tokenizer tokenizer, bool showOnlyUsed)
         {
-            string usedTermSql = (showOnlyUsed) ? " JOIN dbo.ECMUsedTerms usedTerms ON usedTerms.TermId = l.TermId" : "";
+            string usedTermSql = (showOnlyUsed) ? " JOIN (SELECT DISTINCT TermId FROM dbo.ECMUsedTerms) usedTerms ON usedTerms.TermId = l.TermId" : "";
             string sql = @"SELECT {1} l.Label, l2.Label, t.UniqueId, d.Description, p.PropertyValue, LEN(l.Label) AS l_label, PATINDEX(@searchterm0, l.Label) AS patinx FROM dbo.ECMTermLabel l 
 JOIN dbo.ECMTerm t ON l.TermId = t.Id 
 JOIN dbo.ECMTermLabel l2 ON l.TermId = l2.TermId AND l2.IsDefault = 1
@@ -719,6 +723,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
 
                             i++;
                         }
+                        if (i == 0) return;
                         // The delegate builds the SQL from the WHERE clause; the search term
                         // parameters are added after the delegate returns and do not depend on it.
                         SqlCommand sqlCommand = command_f(where, conn);
@@ -829,7 +834,7 @@ WHERE {0} ORDER BY l.isDefault DESC,patinx ASC, l_label ASC";
             string sql = @"SELECT {0} t.UniqueId, COUNT(t.Id) AS freq FROM dbo.ECMUsedTerms u
 JOIN dbo.ECMTerm t ON t.Id = u.TermId
 JOIN dbo.ECMTermLabel l ON l.TermId = t.Id
-JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND (m.Path LIKE (SELECT '%'+CONVERT(varchar(8), Id)+'\%' FROM dbo.ECMTerm WHERE {1}) OR m.Path LIKE (SELECT '%\'+CONVERT(varchar(8), Id)+'%' FROM dbo.ECMTerm WHERE {1}))
+JOIN dbo.ECMTermSetMembership m ON l.TermId = m.TermId AND EXISTS (SELECT r.Id FROM dbo.ECMTerm r WHERE ({1}) AND (m.Path LIKE '%'+CONVERT(varchar(8), r.Id)+'\%' OR m.Path LIKE '%\'+CONVERT(varchar(8), r.Id)+'%'))
 GROUP BY t.UniqueId";
 
             Dictionary<Guid, int> results = getUsedTerms((where, conn) =>

@@ -159,10 +159,12 @@ namespace Calmebex.ServiceLibrary.Tools
         public static List<SPField> getManagedMetadataPropertiesOfSite(SPSite site)
         {
             // Covers every web of the site and both single- and multi-value taxonomy types. A
-            // field seen on several webs is added once per web.
+            // field seen on several webs is added once per web. A web that holds none is disposed;
+            // the others stay open for the fields handed on.
             List<SPField> taxonomyFields = new List<SPField>();
             foreach (SPWeb web in site.AllWebs)
             {
+                int found = taxonomyFields.Count;
                 foreach (SPField f in web.Fields)
                 {
                     if (f.FieldTypeDefinition != null && (f.FieldTypeDefinition.TypeName == "TaxonomyFieldType" || f.FieldTypeDefinition.TypeName == "TaxonomyFieldTypeMulti"))
@@ -170,6 +172,7 @@ namespace Calmebex.ServiceLibrary.Tools
                         taxonomyFields.Add(f);
                     }
                 }
+                if (taxonomyFields.Count == found) web.Dispose();
             }
             return taxonomyFields;
         }
@@ -327,10 +330,12 @@ namespace Calmebex.ServiceLibrary.Tools
         {
 
             // Only non-administrative sites are checked, and only the root web's content types, by
-            // name.
+            // name. A site left out is not handed on, so it is disposed.
             return getAllSites(true).FindAll(delegate(SPSite site)
             {
-                return site.RootWeb.ContentTypes[contenttype] != null;
+                if (site.RootWeb.ContentTypes[contenttype] != null) return true;
+                site.Dispose();
+                return false;
             });
         }
 
@@ -342,17 +347,19 @@ namespace Calmebex.ServiceLibrary.Tools
 
             foreach (SPWeb web in webs)
             {
+                // A web that supplies no file is disposed; the others stay open for the files.
+                int found = ontologies.Count;
                 //check within webs whether containt type OntologyMetadata is used
                 foreach (SPList list in web.Lists)
                 {
                     // Only lists that carry the content type named OntologyMetadata, and only
-                    // items whose Upload Status is "uploaded".
+                    // items whose Upload Status is "uploaded"; an item without one is skipped.
                     if (list.ContentTypes["OntologyMetadata"] != null)
                     {
                         //find ontologies that were uploaded
                         foreach (SPListItem item in list.Items)
                         {
-                            if (item["Upload Status"].Equals("uploaded"))
+                            if (item["Upload Status"] != null && item["Upload Status"].Equals("uploaded"))
                             {
                                 SPFile file = item.File;
                                 ontologies.Add(file);
@@ -361,6 +368,7 @@ namespace Calmebex.ServiceLibrary.Tools
 
                     }
                 }
+                if (ontologies.Count == found) web.Dispose();
             }
 
             return ontologies;
@@ -544,7 +552,7 @@ namespace Calmebex.ServiceLibrary.Tools
         /// <returns>The operation's return value</returns>
         public static T RunAsync<T>(TimeSpan timeout, Func<T> operation)
         {
-            // Runs operation on a pool thread and blocks the caller for at most timeout. On
+            // Runs operation on its own thread and blocks the caller for at most timeout. On
             // timeout it aborts the worker thread if that thread has been captured, then throws
             // TimeoutException. Otherwise it rethrows any exception the operation raised, or
             // returns the operation's result.
@@ -555,13 +563,14 @@ namespace Calmebex.ServiceLibrary.Tools
                 Exception error = null;
                 Thread t = null;
 
-                // Launch the operation on the background thread.
-                ThreadPool.QueueUserWorkItem(ignore =>
+                // Launch the operation on a background thread of its own, so an abort after the
+                // timeout can only reach this operation.
+                new Thread(() =>
                 {
                     try
                     {
-                        // The worker thread is recorded only once the work item starts. If the
-                        // timeout elapses before that, t is still null, so nothing is aborted but
+                        // The worker thread is recorded only once it starts. If the timeout
+                        // elapses before that, t is still null, so nothing is aborted but
                         // TimeoutException is still thrown.
                         t = Thread.CurrentThread;
                         result = operation();
@@ -581,7 +590,7 @@ namespace Calmebex.ServiceLibrary.Tools
                         {
                         }
                     }
-                });
+                }) { IsBackground = true }.Start();
 
                 // Wait until the operation returns OR it times out
                 if (!mre.WaitOne(timeout, true))

@@ -37,7 +37,7 @@ namespace Calmebex.ServiceLibrary.Tools
                 return sharedDocumentCT;
             }
             else
-                return web.ContentTypes[contentTypeName];
+                return web.AvailableContentTypes[contentTypeName];
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Calmebex.ServiceLibrary.Tools
         /// <summary>
         /// Get list of managed metadata databases
         /// </summary>
-        /// <param name="nameOrID">Name of database</param>
+        /// <param name="nameOrID">Name, part of a name, or id of the database</param>
         public static List<SPDatabase> getMetadataDatabases(string nameOrID)
         {
             SPFarm farm = SPFarm.Local;
@@ -32,7 +32,7 @@ namespace Calmebex.ServiceLibrary.Tools
                             {
                                 results.Add(db);
                             }
-                            else if (db.Name.StartsWith(nameOrID) || db.Name.Contains(nameOrID))
+                            else if (db.Name.StartsWith(nameOrID) || db.Name.Contains(nameOrID) || db.Id.ToString().Equals(nameOrID, StringComparison.OrdinalIgnoreCase))
                             {
                                 results.Add(db);
                             }

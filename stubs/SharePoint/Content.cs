@@ -472,7 +472,7 @@ namespace Microsoft.SharePoint
             XElement where = XElement.Parse(query.Query).Elements().FirstOrDefault();
             XElement lists = XElement.Parse(query.Lists);
             string template = (string)lists.Attribute("ServerTemplate");
-            IEnumerable<SPWeb> scope = query.Webs != null && query.Webs.Contains("SiteCollection") ? Site.AllWebs : new[] { this };
+            IEnumerable<SPWeb> scope = query.Webs != null && (string)XElement.Parse(query.Webs).Attribute("Scope") == "SiteCollection" ? Site.AllWebs : new[] { this };
             foreach (SPWeb w in scope)
                 foreach (SPList l in w.Lists)
                 {

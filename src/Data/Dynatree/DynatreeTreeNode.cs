@@ -115,9 +115,8 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree
 
         public override int GetHashCode()
         {
-            // Uses the object hash, so two equal nodes can give different hashes in hashed
-            // collections.
-            return base.GetHashCode();
+            // Hashes the title, so equal nodes hash alike.
+            return title == null ? 0 : title.GetHashCode();
         }
     }
 
@@ -159,7 +158,7 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return termGuid == null ? 0 : termGuid.GetHashCode();
         }
     }
 }

@@ -31,11 +31,11 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree {
         }
 
         /// <summary>
-        /// Returns the base hash code.
+        /// Returns the hash code of the term group guid, so equal nodes hash alike.
         /// </summary>
         /// <returns></returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return termGroupGuid == null ? 0 : termGroupGuid.GetHashCode();
         }
 
     }

@@ -39,11 +39,11 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree {
         }
 
         /// <summary>
-        /// Returns the base hash code.
+        /// Returns the hash code of the term set guid, so equal nodes hash alike.
         /// </summary>
         /// <returns></returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return termSetGuid == null ? 0 : termSetGuid.GetHashCode();
         }
 
     }

@@ -31,11 +31,11 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree {
         }
 
         /// <summary>
-        /// Returns the base hash code.
+        /// Returns the hash code of the term store guid, so equal nodes hash alike.
         /// </summary>
         /// <returns></returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return termStoreGuid == null ? 0 : termStoreGuid.GetHashCode();
         }
 
     }

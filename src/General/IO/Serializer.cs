@@ -55,9 +55,13 @@ namespace General.IO {
         /// Serializes an object to a string using the specified encoding.
         /// </summary>
         public static string Save<T>(T o, Encoding encoding) {
-            // The XML bytes come out in the serializer's default UTF-8; encoding only decides how
-            // those bytes are turned into the string.
-            return encoding.GetString(Save(o));
+            // The XML is written in the given encoding and read back with it; the reader skips a
+            // byte order mark.
+            using (MemoryStream ms = new MemoryStream()) {
+                getSerializer<T>().Serialize(new StreamWriter(ms, encoding), o);
+                ms.Position = 0;
+                return new StreamReader(ms, encoding).ReadToEnd();
+            }
         }
 
         /// <summary>

@@ -45,6 +45,8 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
 
         SparqlResultSet SPARQLRewriter.rewrite(SparqlResultSet set)
         {
+            // An ASK answer has no bindings to rewrite.
+            if (set.ResultsType == SparqlResultsType.Boolean) return set;
             // Create the XML
             String variableText = "";
             String var;
@@ -106,11 +108,10 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             foreach (Triple t in triples)
             {
                 Triple newTriple = t;
-                if (t.Object is ILiteralNode)
+                if (t.Object is ILiteralNode && ((ILiteralNode)t.Object).DataType != null && ((ILiteralNode)t.Object).DataType.AbsoluteUri.Equals(XmlSpecsHelper.XmlSchemaDataTypeBoolean))
                 {
-                    // Every literal object is converted through AsBoolean and re-typed with the
-                    // store's boolean datatype, not only literals that are already booleans;
-                    // non-literal triples are copied as they are.
+                    // An xsd:boolean literal object is re-typed with the store's boolean datatype;
+                    // every other triple is copied as it is.
                     var valuedNode = t.Object.AsValuedNode();
                     bool b = valuedNode.AsBoolean();
 
@@ -338,12 +339,10 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             {
                 InsertDataCommand insert = (InsertDataCommand) command;
                 rewriteTriplePatterns(insert.DataPattern);
-                // The graph specifier must be present for DATA commands, since its value builds
-                // the INSERT INTO form.
-                string graphUri = insert.DataPattern.GraphSpecifier.Value;
                 // INSERT DATA and DELETE DATA are re-emitted in the INSERT INTO or DELETE FROM
-                // form rather than through ToString, using the rewritten triples.
-                returnString = "INSERT INTO <" + graphUri + "> { " + joinTriples(insert.DataPattern.TriplePatterns) + " }";
+                // form rather than through ToString, one for each GRAPH block, using the
+                // rewritten triples.
+                returnString = joinDataCommands("INSERT", "INTO", insert.DataPattern);
 
             }
             else if (command is DeleteCommand)
@@ -357,8 +356,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             {
                 DeleteDataCommand delete = (DeleteDataCommand) command;
                 rewriteTriplePatterns(delete.DataPattern);
-                string graphUri = delete.DataPattern.GraphSpecifier.Value;
-                returnString = "DELETE FROM <" + graphUri + "> { " + joinTriples(delete.DataPattern.TriplePatterns) + " }";
+                returnString = joinDataCommands("DELETE", "FROM", delete.DataPattern);
 
             }
             else if (command is ModifyCommand)
@@ -371,6 +369,23 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             }
             // Command types not listed above are returned as their unchanged text.
             return returnString;
+        }
+
+        /// <summary>
+        /// The pattern's own triples go to its GRAPH (verb preposition &lt;g&gt; { ... }), or keep
+        /// the standard DATA form for the default graph; each nested GRAPH block follows on its
+        /// own line.
+        /// </summary>
+        private static string joinDataCommands(string verb, string preposition, GraphPattern p)
+        {
+            List<string> commands = new List<string>();
+            if (p.GraphSpecifier != null)
+                commands.Add(verb + " " + preposition + " <" + p.GraphSpecifier.Value + "> { " + joinTriples(p.TriplePatterns) + " }");
+            else if (p.TriplePatterns.Count > 0)
+                commands.Add(verb + " DATA { " + joinTriples(p.TriplePatterns) + " }");
+            foreach (GraphPattern child in p.ChildGraphPatterns)
+                commands.Add(joinDataCommands(verb, preposition, child));
+            return string.Join("\n", commands);
         }
 
         private static string joinTriples(List<ITriplePattern> triples)
