@@ -155,11 +155,11 @@ namespace Calmebex.ServiceLibrary.Data
         public void exportTaxonomyAsSKOS(String fileName, FORMAT format,bool exportAvailableForTagging, bool exportGUID, bool exportCreationDate,bool exportCreator, bool exportModificationDate)
         {
             
-            // FileMode.Create overwrites an existing file. The writer is not closed in this
-            // method, so the file handle stays open after the export.
+            // FileMode.Create overwrites an existing file. The writer, and with it the file, is
+            // closed when the export ends, also when it fails.
             FileStream fs = new FileStream(fileName, FileMode.Create);
-            StreamWriter writer = new StreamWriter(fs, System.Text.Encoding.UTF8);
-            exportTaxonomyAsSKOS(writer,format,exportAvailableForTagging, exportGUID, exportCreationDate, exportCreator, exportModificationDate);
+            using (StreamWriter writer = new StreamWriter(fs, System.Text.Encoding.UTF8))
+                exportTaxonomyAsSKOS(writer,format,exportAvailableForTagging, exportGUID, exportCreationDate, exportCreator, exportModificationDate);
 
             
 
@@ -461,13 +461,14 @@ namespace Calmebex.ServiceLibrary.Data
         }
 
         /// <summary>
-        /// The default label for a language becomes prefLabel and all others altLabel. A label
-        /// language missing from supportedLangs throws KeyNotFoundException.
+        /// The default label for a language becomes prefLabel and all others altLabel. A label in a
+        /// language missing from supportedLangs is skipped, as addNotes skips such languages.
         /// </summary>
         private void addLabels(Term term, INode termNode, IGraph model)
         {
             foreach (var l in term.Labels)
             {
+                if (!supportedLangs.ContainsKey((int)l.Language)) continue;
                 if (l.IsDefaultForLanguage)
                 {
                     model.Assert(termNode, SkosVocabulary.prefLabel, f.CreateLiteralNode(l.Value, supportedLangs[(int)l.Language]));

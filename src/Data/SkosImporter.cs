@@ -578,10 +578,10 @@ namespace Calmebex.ServiceLibrary.Data
             // Each of these values is overwritten per matching triple, so when a value is stated
             // twice, the last triple enumerated wins.
             forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.termID, (value, lcid) => n.GUID = value);
-            forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.isAvailableForTagging, (value, lcid) => n.isAvailableForTagging = Boolean.Parse(value));
+            forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.isAvailableForTagging, (value, lcid) => { try { n.isAvailableForTagging = Boolean.Parse(value); } catch (Exception e) { Logger.error("Wrong tagging availability for term " + n + ".", e); } });
             forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.owner, (value, lcid) => n.owner = value);
-            // An unparsable date is logged and leaves the previous value in place, so the
-            // remaining properties are still read.
+            // An unparsable date, like an unparsable tagging flag above, is logged and leaves the
+            // previous value in place, so the remaining properties are still read.
             forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.creationDate, (value, lcid) => { try { n.creationDate = DateTime.Parse(value); } catch (Exception e) { Logger.error("Wrong creation date for term " + n + ".", e); } });
             forAllLiteralObjects(g, n.ConceptURI, SkosVocabulary.lastModifiedDate, (value, lcid) => { try { n.lastModifiedDate = DateTime.Parse(value); } catch (Exception e) { Logger.error("Wrong modification date for term " + n + ".", e); } });
         }

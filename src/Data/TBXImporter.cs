@@ -46,21 +46,20 @@ namespace Calmebex.ServiceLibrary.Data
 
         /// <summary>
         /// Copies the stored file to a temporary path first, because the transform reads its input
-        /// by file name; the temporary path's last segment then becomes the schema name passed to
-        /// the stylesheet.
+        /// by file name; the document's own name is passed to the stylesheet as the schema name.
+        /// The copy is deleted once transformed.
         /// </summary>
         private string createSKOSfile(SPFile file)
         {
             string fileName = Path.GetTempFileName();
-            // The output stream is closed inside the using block but not disposed if the copy
-            // throws, so an exception here leaves the temporary file open.
-            Stream output = File.OpenWrite(fileName);
-
+            // The copy's stream is disposed also when the copy throws.
+            using (Stream output = File.OpenWrite(fileName))
             using (Stream input = file.OpenBinaryStream())
             {
                 CopyStream(input, output);
                 output.Close();
-                return transform(fileName);
+                try { return transform(fileName, file.Name); }
+                finally { File.Delete(fileName); }
             }
         }
 
@@ -81,17 +80,17 @@ namespace Calmebex.ServiceLibrary.Data
         }
 
         /// <summary>
-        /// Each call creates a new temporary file for the SKOS output, and nothing here deletes it,
-        /// nor the copied input file.
+        /// Each call creates a new temporary file for the SKOS output, which the importing caller
+        /// deletes once the import has read it.
         /// </summary>
-        private string transform(string inputFileName)
+        private string transform(string inputFileName, string schemaName = null)
         {
             string xsltString = GeneralResources.tbx2skos;
             string outputFileName = System.IO.Path.GetTempFileName();
 
-            // The schema name is the last path segment of the input, so a file from the portal
-            // yields the temporary file's name, not the original document's name.
-            string schemaName = cropFileName(inputFileName);
+            // Without a given schema name (a file from the portal passes its document name), the
+            // last path segment of the input is used.
+            schemaName = schemaName ?? cropFileName(inputFileName);
             Logger.log("Reading TBX File  :" + inputFileName);
             Logger.log("Creating SKOS File:" + outputFileName);
             Logger.log("Using schema name :" + schemaName);
@@ -213,6 +212,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(item);
            
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             // Error messages from the SKOS importer are appended after each call, so repeated
             // calls on one instance can append the same earlier messages again.
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
@@ -223,6 +223,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(fileName); 
 
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
@@ -231,6 +232,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(file);
 
             skosImporter.importTaxonomy(site, skosFile, ignoreConstraints);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
         public override void updateTaxonomy(SPSite site, SPListItem item, bool ignoreConstraints, bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels)
@@ -238,6 +240,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(item); 
 
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
@@ -246,6 +249,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(fileName);
             
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 
@@ -254,6 +258,7 @@ namespace Calmebex.ServiceLibrary.Data
             string skosFile = createSKOSfile(file);
 
             skosImporter.updateTaxonomy(site, skosFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+            File.Delete(skosFile);
             ErrorMessages.AddRange(skosImporter.ErrorMessages);
         }
 

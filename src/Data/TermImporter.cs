@@ -207,7 +207,7 @@ namespace Calmebex.ServiceLibrary.Data
         {
             // The file stream is closed by the StreamReader in prepareTaxonomy; it stays open only
             // if this call throws before the reader is created.
-            importOrUpdateTaxonomy(site, File.Open(fileName, FileMode.Open), ignoreConstraints, true, true, true, true);
+            importOrUpdateTaxonomy(site, File.Open(fileName, FileMode.Open), ignoreConstraints, false, false, false, false);
         }
 
         /// <summary>
@@ -351,10 +351,15 @@ namespace Calmebex.ServiceLibrary.Data
                                 // for its children and limits a failure to this one term.
                                 termStore.CommitAll();
                             }
+                            else if (parentNode == null)
+                            {
+                                // A root already bound under an earlier scheme is reused in this
+                                // scheme's term set.
+                                tset.ReuseTerm(t, false);
+                                termStore.CommitAll();
+                            }
                             else
                             {
-                                // This branch assumes a parent exists; a root node that is already
-                                // bound throws here, which the catch below records as an error.
                                 TermTools.addParentGUID(t, parentNode.spTerm.Id.ToString());
                                 termStore.CommitAll();
                             }
@@ -426,8 +431,8 @@ namespace Calmebex.ServiceLibrary.Data
         {
             foreach (TermNode n in rootNodes)
             {
-                // Assumes every root node got a term; a root whose creation failed has a null
-                // spTerm and makes this throw, which the caller records.
+                // A root whose creation failed has no term, and so no term set to clean up.
+                if (n.spTerm == null) continue;
                 TermSet tset = n.spTerm.TermSet;
 
                 // Only one temporary term per term set is expected, because saveChildren reuses an
@@ -521,8 +526,9 @@ namespace Calmebex.ServiceLibrary.Data
             {
                 LabelCollection labels = t.Labels;
                 // Only non-default labels are removed, so each language keeps its default label
-                // even when the source no longer lists it.
-                foreach (Label l in labels)
+                // even when the source no longer lists it. A copy is walked, since deleting
+                // changes the collection.
+                foreach (Label l in labels.ToList())
                 {
                     if (!l.IsDefaultForLanguage)
                     {
@@ -563,9 +569,8 @@ namespace Calmebex.ServiceLibrary.Data
             TaxonomySession tSession = new TaxonomySession((site == null) ? SPContext.Current.Site : site);
             termStore = tSession.TermStores.First(x => x.Name.Equals(termStoreName));
 
-            // The existence check is case-sensitive but the lookup ignores case; with the check
-            // passing, the lookup always finds a match.
-            if (termStore.Groups.Any(x => x.Name.Equals(groupName)))
+            // Group names are compared ignoring case, in the check and in the lookup.
+            if (termStore.Groups.Any(x => x.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase)))
             {
                 group = termStore.Groups.First(x => x.Name.Equals(groupName, StringComparison.OrdinalIgnoreCase));
             }
@@ -720,7 +725,8 @@ namespace Calmebex.ServiceLibrary.Data
             {
                 temp = tset.CreateTerm(TEMP_TERM, defaultLanguage);
             }
-            foreach (Term c in t.Terms)
+            // A copy is walked, since each move takes the child out of t.Terms.
+            foreach (Term c in t.Terms.ToList())
             {
                 c.Move(temp);
             }

@@ -87,6 +87,9 @@ namespace Calmebex.ServiceLibrary.Data
             string propertyName = match.Groups["property"].Value;
             
             propValue = callback(propertyName, classname, printQuotes);
+            // A value naming its own token would be expanded again on every pass, so that token is
+            // left out of it.
+            propValue = Regex.Replace(propValue, @"\{[\\]?" + Regex.Escape(classname) + @"\." + Regex.Escape(propertyName) + @"\}", "", RegexOptions.IgnoreCase);
             // Quotes are added only when the value is non-empty, contains a space and has no
             // backslash prefix. Example with the value Sales Team: {Site.X} gives "Sales Team" and
             // {\Site.X} gives Sales Team.
@@ -172,7 +175,9 @@ namespace Calmebex.ServiceLibrary.Data
             SPSite site = SPContext.Current.Site;
             string propertyValue;
 
-            using (SPWeb rootWeb = site.OpenWeb())
+            // Opened by the site collection's own URL, so a request on a subsite still reads the
+            // root web.
+            using (SPWeb rootWeb = site.OpenWeb(site.ServerRelativeUrl))
             {
                 switch (propertyName)
                 {

@@ -139,10 +139,10 @@ namespace Calmebex.ServiceLibrary.Memcached
             MemcachedClientConfiguration conf = new MemcachedClientConfiguration();
 
             IPAddress[] addresses = Dns.GetHostAddresses(host);
-            // On an IPv6-capable OS only an IPv6 address of the host is accepted. First throws
-            // when the host resolves only to IPv4 addresses.
+            // On an IPv6-capable OS an IPv6 address of the host is preferred; a host with none is
+            // reached by its first address.
             AddressFamily usedIPProt = Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
-            conf.Servers.Add(new IPEndPoint(addresses.First(x => x.AddressFamily == usedIPProt), port));
+            conf.Servers.Add(new IPEndPoint(addresses.FirstOrDefault(x => x.AddressFamily == usedIPProt) ?? addresses.First(), port));
             conf.Protocol = MemcachedProtocol.Text;
             MemcachedClient tmpCli = new MemcachedClient(conf);
 
@@ -150,7 +150,7 @@ namespace Calmebex.ServiceLibrary.Memcached
             var stats = tmpCli.Stats();
             try
             {
-                var uptime = stats.GetUptime(new IPEndPoint(addresses.First(x => x.AddressFamily == usedIPProt), port));
+                var uptime = stats.GetUptime(new IPEndPoint(addresses.FirstOrDefault(x => x.AddressFamily == usedIPProt) ?? addresses.First(), port));
                 return true;
             }
             catch
@@ -160,8 +160,8 @@ namespace Calmebex.ServiceLibrary.Memcached
         }
 
         /// <summary>
-        /// Replaces the client with one for the first resolved address of the chosen family.
-        /// Resolution failures propagate.
+        /// Replaces the client with one for the first resolved address of the chosen family, or the
+        /// first address when there is none of that family. Resolution failures propagate.
         /// </summary>
         private void updateConnectionDetails(String host, int port)
         {
@@ -170,7 +170,7 @@ namespace Calmebex.ServiceLibrary.Memcached
 
             IPAddress[] addresses = Dns.GetHostAddresses(host);
             AddressFamily usedIPProt = Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
-            conf.Servers.Add(new IPEndPoint(addresses.First(x => x.AddressFamily == usedIPProt), port));
+            conf.Servers.Add(new IPEndPoint(addresses.FirstOrDefault(x => x.AddressFamily == usedIPProt) ?? addresses.First(), port));
             conf.Protocol = MemcachedProtocol.Text;
             mMCClient = new MemcachedClient(conf);
         }

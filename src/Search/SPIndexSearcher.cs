@@ -52,7 +52,9 @@ namespace Calmebex.ServiceLibrary.Search
 
                 
                 // The flag is reset for every term. It controls only how the clauses of one term
-                // are joined with OR.
+                // are joined with OR. Each term's clauses are one parenthesized group, and the
+                // groups of several terms are joined with AND.
+                wherePart.Append(wherePart.Length == 0 ? "(" : " AND (");
                 bool isFirstRound = true;
 
                 foreach (string termGuid in subtreeRootNodes)
@@ -70,6 +72,7 @@ namespace Calmebex.ServiceLibrary.Search
                     else
                         wherePart.Append(" OR " + s);
                 }
+                wherePart.Append(")");
             }
 
             return wherePart.ToString();
@@ -88,6 +91,12 @@ namespace Calmebex.ServiceLibrary.Search
             // Single quotes are doubled so that a word containing one cannot end the FREETEXT
             // string early. The words are joined with spaces into a single FREETEXT argument.
             whereClause += "FREETEXT ('" + string.Join( " ", searchConfig.FreeText.ToArray() ).Replace( "'", "''" ) + "')";
+
+            // Each property restriction must hold too; its value is quoted like the free text.
+            foreach (KeyValuePair<string, string> propertyValue in searchConfig.PropertyValues)
+            {
+                whereClause += " AND \"" + propertyValue.Key + "\" = '" + propertyValue.Value.Replace( "'", "''" ) + "'";
+            }
 
             //Create a result holder
             DataTable oDataTable = new DataTable();
@@ -259,6 +268,14 @@ namespace Calmebex.ServiceLibrary.Search
             public void addFreeText( string value )
             {
                 mFreeText.Add( value );
+            }
+
+            public Dictionary<string, string> PropertyValues
+            {
+                get
+                {
+                    return mPropertyValue;
+                }
             }
 
             public Dictionary<Term, string> ManagedMetadata
