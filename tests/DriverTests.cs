@@ -192,6 +192,23 @@ namespace Calmebex.Tests
         [Fact]
         public void VirtuosoRewriterKeepsBooleansAndFiltersRight()
         {
+            // The rewriter itself: ASK answers and literals that are not booleans stay as they are.
+            Calmebex.ServiceLibrary.Rewriters.SPARQLRewriter rewriter = new Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter();
+            Assert.False(rewriter.rewrite(new SparqlResultSet(false)).Result);
+
+            Graph flags = new Graph();
+            flags.Assert(new Triple(U("s"), U("label"), nodes.CreateLiteralNode("Katze", "de")));
+            flags.Assert(new Triple(U("s"), U("n"), nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
+            flags.Assert(new Triple(U("s"), U("flag"), nodes.CreateLiteralNode("false", new Uri(XmlSpecsHelper.XmlSchemaDataTypeBoolean))));
+            IGraph rewritten = rewriter.rewrite(flags);
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("Katze", "de")));
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
+            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("false", new Uri(Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT))));
+
+            // Triples outside a GRAPH block keep the standard form for the default graph.
+            Assert.Equal("INSERT DATA { <http://test.example/s> <http://test.example/flag> \"true\"^^<" + Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT + "> .  }",
+                rewriter.rewrite(new SparqlUpdateParser().ParseFromString("INSERT DATA { <http://test.example/s> <http://test.example/flag> true }").Commands.First()));
+
             CalmebexServiceApplication app = new CalmebexServiceApplication("virtuoso-rewrite", SPFarm.Local.Services.GetValue<Calmebex.ServiceLibrary.CalmebexService>(), null);
             SPARQLSettingsStorage.storeSettings(app, StoreTests.VirtuosoUrl, "virtuoso", "");
             ICalmebexService s = new Calmebex.ServiceLibrary.Services.CalmebexService(app);
@@ -229,26 +246,6 @@ namespace Calmebex.Tests
                 app.Delete();
                 Farm.UseGenericRewriters();
             }
-        }
-
-        [Fact]
-        public void VirtuosoRewriterLeavesAskAnswersAndNonBooleansAlone()
-        {
-            Calmebex.ServiceLibrary.Rewriters.SPARQLRewriter r = new Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter();
-            Assert.False(r.rewrite(new SparqlResultSet(false)).Result);
-
-            Graph g = new Graph();
-            g.Assert(new Triple(U("s"), U("label"), nodes.CreateLiteralNode("Katze", "de")));
-            g.Assert(new Triple(U("s"), U("n"), nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
-            g.Assert(new Triple(U("s"), U("flag"), nodes.CreateLiteralNode("false", new Uri(XmlSpecsHelper.XmlSchemaDataTypeBoolean))));
-            IGraph rewritten = r.rewrite(g);
-            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("Katze", "de")));
-            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("42", new Uri(XmlSpecsHelper.XmlSchemaDataTypeInteger))));
-            Assert.Contains(rewritten.Triples, t => t.Object.Equals(nodes.CreateLiteralNode("false", new Uri(Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT))));
-
-            // Triples outside a GRAPH block keep the standard form for the default graph.
-            Assert.Equal("INSERT DATA { <http://test.example/s> <http://test.example/flag> \"true\"^^<" + Calmebex.ServiceLibrary.Rewriters.Virtuoso.VirtuosoRewriter.BOOLEAN_URI_FOR_VIRT + "> .  }",
-                r.rewrite(new SparqlUpdateParser().ParseFromString("INSERT DATA { <http://test.example/s> <http://test.example/flag> true }").Commands.First()));
         }
 
         private static int Count(IQueryableStorage m, string g)
