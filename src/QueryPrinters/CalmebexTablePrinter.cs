@@ -83,7 +83,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 var sparqlResultSetExtended = new SparqlResultSetExtended(resultSet);
                 var newSet = sparqlResultSetExtended.mergeResults(mGroupByVariables);
                 // Each merged row is decorated by the first value of each variable.
-                if (Decorator != null) decoratedData = Decorator.decorate(new SparqlResultSet(newSet.Select(r => (ISparqlResult)new SparqlResult(r.Keys.Select(v => new KeyValuePair<string, INode>(v, r.First(v)))))), null);
+                if (Decorator != null) decoratedData = Decorator.decorate(newSet.firstValues(), null);
                 printContent(newSet, maxNumberOfResults, decoratedData, sb);
             }
             else

@@ -197,6 +197,15 @@ namespace Calmebex.ServiceLibrary.Tools
 
 
     /// <summary>
+    /// A plain result set of the rows in their current order, each variable bound to its first
+    /// node.
+    /// </summary>
+    public SparqlResultSet firstValues()
+    {
+      return new SparqlResultSet(mResults.Select(r => (ISparqlResult)new SparqlResult(r.Keys.Select(v => new KeyValuePair<string, INode>(v, r.First(v))))));
+    }
+
+    /// <summary>
     /// The enumerator walks the row array directly, without making a copy.
     /// </summary>
     public IEnumerator<SparqlResultExtended> GetEnumerator()
