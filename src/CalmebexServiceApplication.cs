@@ -22,7 +22,7 @@ namespace Calmebex.ServiceLibrary
                 return new SPNamedCentralAdministrationRights[]
                 {
                     SPNamedCentralAdministrationRights.FullControl,
-                    new SPNamedCentralAdministrationRights("Special Permissions", GetCentralAdminRights(4ul)),
+                    new SPNamedCentralAdministrationRights("Special Permissions", GetCentralAdminRights((ulong)CalmebexRights.SpecialPermissions)),
                 };
             }
         }

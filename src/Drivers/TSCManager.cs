@@ -26,7 +26,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
 
     private Uri mSparqlUrl;
     private Uri mSparqlUpdateUrl;
-    private Uri mlistGraphUrl;
+    private Uri mListGraphUrl;
     private Uri mLoadTriplesUrl;
 
     private Uri mBulkUpdateUrl;
@@ -39,7 +39,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
       mTSCUrl = "http://" + host + ":" + port;
       mSparqlUrl = new Uri(mTSCUrl + "/sparql");
       mSparqlUpdateUrl = new Uri(mTSCUrl + "/sparul");
-      mlistGraphUrl = new Uri(mTSCUrl + "/management/listGraphs");
+      mListGraphUrl = new Uri(mTSCUrl + "/management/listGraphs");
       mLoadTriplesUrl = new Uri(mTSCUrl + "/management/getAllTriples");
       // The bulk socket port is the HTTP port plus 3; with the default 8080 it is 8083. Only the
       // host and port of this Uri are used.
@@ -54,7 +54,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
       mTSCUrl = "http://" + host + ":" + port;
       mSparqlUrl = new Uri(mTSCUrl + "/sparql");
       mSparqlUpdateUrl = new Uri(mTSCUrl + "/sparul");
-      mlistGraphUrl = new Uri(mTSCUrl + "/management/listGraphs");
+      mListGraphUrl = new Uri(mTSCUrl + "/management/listGraphs");
       mLoadTriplesUrl = new Uri(mTSCUrl + "/management/getAllTriples");
       mBulkUpdateUrl = new Uri("http://" + host + ":" + (port + 3));
       mUser = user;
@@ -312,13 +312,11 @@ namespace Calmebex.ServiceLibrary.Drivers {
       }
 
       http.ContentType = "application/x-www-form-urlencoded";
-      string dflt = defaultGraph;
-      string query = queryText;
       StringBuilder postData = new StringBuilder();
       // Both values are percent-encoded, so '&' or '=' inside the query cannot split the form
       // body. Passing "" sends an empty default-graph-uri parameter.
-      postData.Append("default-graph-uri=" + Uri.EscapeDataString(dflt));
-      postData.Append("&query=" + Uri.EscapeDataString(query));
+      postData.Append("default-graph-uri=" + Uri.EscapeDataString(defaultGraph));
+      postData.Append("&query=" + Uri.EscapeDataString(queryText));
 
       byte[] postDataBuffer = System.Text.Encoding.UTF8.GetBytes(postData.ToString());
       http.ContentLength = postDataBuffer.Length;
@@ -366,10 +364,10 @@ namespace Calmebex.ServiceLibrary.Drivers {
     private SparqlResultSet readSPARQLXML(HttpWebResponse response, string result) {
       switch (response.StatusCode) {
         case HttpStatusCode.OK:
-          ISparqlResultsReader rdfxmlParser = new SparqlXmlParser();
+          ISparqlResultsReader sparqlXmlParser = new SparqlXmlParser();
           SparqlResultSet rs = new SparqlResultSet();
           ISparqlResultsHandler rsh = new ResultSetHandler(rs);
-          rdfxmlParser.Load(rsh, new StringReader(result));
+          sparqlXmlParser.Load(rsh, new StringReader(result));
           return rs;
         default:
           throw new TSCException(response.StatusCode, result);
@@ -416,7 +414,7 @@ namespace Calmebex.ServiceLibrary.Drivers {
     }
 
     private List<Uri> listGraphs() {
-      HttpWebRequest http = WebRequest.Create(mlistGraphUrl) as HttpWebRequest;
+      HttpWebRequest http = WebRequest.Create(mListGraphUrl) as HttpWebRequest;
       http.Method = "POST";
 
       if (!mUser.Equals("")) {

@@ -56,8 +56,7 @@ namespace Calmebex.ServiceLibrary.Services {
             object resultObject = new LeviathanQueryProcessor(new VDS.RDF.Query.Datasets.InMemoryDataset(mTripleStore)).ProcessQuery(new SparqlQueryParser().ParseFromString(sparqlQueryText));
             if (resultObject is VDS.RDF.Query.SparqlResultSet)
             {
-                SparqlResultSet result = (VDS.RDF.Query.SparqlResultSet)resultObject;
-                return result;
+                return (SparqlResultSet)resultObject;
             }
             else
             {
@@ -86,7 +85,7 @@ namespace Calmebex.ServiceLibrary.Services {
             this.initialize(); 
             // The graph name is inserted between angle brackets without escaping, so it must be an
             // absolute URI with no '>'.
-            string query = prefixes + " INSERT DATA { GRAPH <" + @graph + "> { " + triples + " } }";
+            string query = prefixes + " INSERT DATA { GRAPH <" + graph + "> { " + triples + " } }";
             Console.WriteLine("DUMMY-update: " + query);
             
             mTripleStore.ExecuteUpdate(query);

@@ -7,7 +7,7 @@ using System.ServiceModel;
 namespace Calmebex.ServiceLibrary.Services
 {
   /// <summary>
-  /// The Landscape service interface.
+  /// The CALMEBEX service interface.
   /// </summary>
   [ServiceContract]
   public interface ICalmebexService
