@@ -39,9 +39,8 @@ namespace Calmebex.ServiceLibrary.Rewriters
             sparqlResultSetExtended.sortResults(mxAxisVariables);
 
             var newYAxisVariables = new List<string>();
-            foreach (SparqlResultExtended r in sparqlResultSetExtended)
+            foreach (SparqlResultExtended res in sparqlResultSetExtended)
             {
-                var res = r;
                 var ys = getValuesFromVariables(mGroupBy, res);
                 // The Contains check compares the raw key while the list stores encoded keys, so
                 // duplicates are possible; Distinct below removes them.
@@ -64,27 +63,26 @@ namespace Calmebex.ServiceLibrary.Rewriters
             if (set.Results.Count == 0) return newResultSet;
 
             int counter = 0;
-            var set1 = new VDS.RDF.Query.Algebra.Set();
+            var row = new VDS.RDF.Query.Algebra.Set();
             // Seeded from the first row because the loop only closes a set when the key changes;
             // the last set is added after the loop.
-            set1.Add("__xvar__", graph.CreateLiteralNode(getValuesFromVariables(mxAxisVariables, sparqlResultSetExtended.First)));
-            set1.ID = 0;
+            row.Add("__xvar__", graph.CreateLiteralNode(getValuesFromVariables(mxAxisVariables, sparqlResultSetExtended.First)));
+            row.ID = 0;
 
             string oldxAxisValues = null;
 
-            foreach (SparqlResultExtended r in sparqlResultSetExtended)
+            foreach (SparqlResultExtended res in sparqlResultSetExtended)
             {
-                var res = r;
                 var xAxisValues = getValuesFromVariables(mxAxisVariables, res);
                 if (oldxAxisValues != null && xAxisValues != oldxAxisValues)
                 {
                     counter++;
 
-                    newResultSet.Results.Add(set1.ToSparqlResult());
+                    newResultSet.Results.Add(row.ToSparqlResult());
 
-                    set1 = new VDS.RDF.Query.Algebra.Set();
-                    set1.ID = counter;
-                    set1.Add("__xvar__", graph.CreateLiteralNode(xAxisValues));
+                    row = new VDS.RDF.Query.Algebra.Set();
+                    row.ID = counter;
+                    row.Add("__xvar__", graph.CreateLiteralNode(xAxisValues));
 
                 }
                 oldxAxisValues = xAxisValues;
@@ -94,14 +92,14 @@ namespace Calmebex.ServiceLibrary.Rewriters
 
                 var newResult = CalmebexTools.encodeAsAlphanumeric(ys);
                 // If the same x and group key occur more than once, the first y value wins.
-                if (!set1.ContainsVariable(newResult))
+                if (!row.ContainsVariable(newResult))
                 {
-                    set1.Add(newResult, res[myAxisVariable].FirstOrDefault());
+                    row.Add(newResult, res[myAxisVariable].FirstOrDefault());
                 }
 
             }
 
-            newResultSet.Results.Add(set1.ToSparqlResult());
+            newResultSet.Results.Add(row.ToSparqlResult());
 
 
             return newResultSet;
@@ -122,7 +120,7 @@ namespace Calmebex.ServiceLibrary.Rewriters
                 var vx = r[ax].FirstOrDefault();
                 if (vx is IUriNode)
                 {
-                    xs += "/" + CalmebexTools.guessLocalName(((VDS.RDF.UriNode)vx).Uri);
+                    xs += "/" + CalmebexTools.guessLocalName(((IUriNode)vx).Uri);
                 }
                 else if (vx is LiteralNode)
                 {

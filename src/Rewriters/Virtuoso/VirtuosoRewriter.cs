@@ -49,13 +49,11 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             if (set.ResultsType == SparqlResultsType.Boolean) return set;
             // Create the XML
             String variableText = "";
-            String var;
             foreach (String v in set.Variables)
             {
-                var = v;
                 // Variable names are concatenated into the XML unescaped, so a name must not
                 // contain characters that are special in XML.
-                variableText += "<variable name=\"" + var + "\"/>";
+                variableText += "<variable name=\"" + v + "\"/>";
             }
             SparqlResultSet newSet = new SparqlResultSet();
             ISparqlResultsHandler handler = new ResultSetHandler(newSet);
@@ -77,8 +75,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                 // Rewrite the set
                 foreach (String v in set.Variables)
                 {
-                    var = v;
-                    INode value = r[var];
+                    INode value = r[v];
                     if (value is ILiteralNode)
                     {
                         ILiteralNode literalValue = (ILiteralNode) value;
@@ -92,7 +89,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                             value = g.CreateLiteralNode(literalValue.Value.ToLower(), new Uri(XmlSpecsHelper.XmlSchemaDataTypeBoolean));
                         }
                     }
-                    s.Add(var, value);
+                    s.Add(v, value);
                 }
                 newSet.Results.Add(((Set)s).ToSparqlResult());
 
@@ -116,9 +113,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                     bool b = valuedNode.AsBoolean();
 
                     ILiteralNode literalNode = returnGraph.CreateLiteralNode(b ? "true" : "false", new Uri(BOOLEAN_URI_FOR_VIRT));
-                    
-                    // Subject and predicate are copied into the new graph so every node of the
-                    // asserted triple belongs to returnGraph.
+
                     newTriple = new Triple(t.Subject, t.Predicate, literalNode);
                 }
                 returnGraph.Assert(newTriple);
@@ -184,9 +179,9 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             return patternItem;
         }
 
-        private FilterPattern rewriteFilter(FilterPattern _tp)
+        private FilterPattern rewriteFilter(FilterPattern filterPattern)
         {
-            ISparqlFilter oldFilter = _tp.Filter;
+            ISparqlFilter oldFilter = filterPattern.Filter;
             ISparqlExpression expr = rewriteExpression(oldFilter.Expression);
             
             // Only unary expression filters are rebuilt; every other filter kind is returned as it
@@ -198,7 +193,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                 return new FilterPattern(newFilter);
             }
 
-            return _tp;
+            return filterPattern;
         }
 
         private ISparqlExpression rewriteExpression(ISparqlExpression expression)
@@ -210,8 +205,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             if (expression is ConstantTerm)
             {
                 ConstantTerm term = (ConstantTerm) expression;
-                // A constant does not depend on a solution, so it is evaluated with no context and
-                // binding index 0.
+                // A constant does not depend on a solution, so its node is read directly.
                 IValuedNode literalValue = term.Node;
 
                 if (literalValue is BooleanNode)
