@@ -160,11 +160,11 @@ namespace Calmebex.ServiceLibrary.Services
 </sparql>"));
                 foreach(Triple t in g.Triples)
                     {
-                        VDS.RDF.Query.Algebra.ISet resultset = new VDS.RDF.Query.Algebra.Set();
+                        VDS.RDF.Query.Algebra.Set resultset = new VDS.RDF.Query.Algebra.Set();
                         resultset.Add("S", t.Subject);
                         resultset.Add("P", t.Predicate);
                         resultset.Add("O", t.Object);
-                        sprq_res.Results.Add(((VDS.RDF.Query.Algebra.Set)resultset).ToSparqlResult());
+                        sprq_res.Results.Add(resultset.ToSparqlResult());
                     }
                 return sprq_res;
             } else

@@ -67,7 +67,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
             int num = 0;
             foreach (SparqlResult r in set.Results)
             {
-                ISet s = new Set();
+                Set s = new Set();
                 // Row IDs are assigned in input order starting at 0.
                 s.ID = num;
                 num++;
@@ -91,7 +91,7 @@ namespace Calmebex.ServiceLibrary.Rewriters.Virtuoso
                     }
                     s.Add(v, value);
                 }
-                newSet.Results.Add(((Set)s).ToSparqlResult());
+                newSet.Results.Add(s.ToSparqlResult());
 
             }
             
