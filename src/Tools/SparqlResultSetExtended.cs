@@ -167,7 +167,7 @@ namespace Calmebex.ServiceLibrary.Tools
           count++;
         }
       }
-      return new SparqlResultSetExtended(nResults, Variables); ;
+      return new SparqlResultSetExtended(nResults, Variables);
     }
 
     private SparqlResultExtended[] convert(SparqlResultSet sparqlResult)
@@ -176,19 +176,16 @@ namespace Calmebex.ServiceLibrary.Tools
       {
         return new SparqlResultExtended[0];
       }
-      SparqlResult exemplary = (SparqlResult)sparqlResult[0];
       SparqlResultExtended[] results = new SparqlResultExtended[sparqlResult.Count];
       int i = 0;
       foreach (SparqlResult curRow in sparqlResult)
       {
-        int j = 0;
         results[i] = new SparqlResultExtended();
         foreach (string var in curRow.Variables)
         {
           var l = new List<INode>();
           l.Add(curRow[var]);
           results[i].Add(var, l);
-          j++;
         }
         i++;
       }
