@@ -103,7 +103,6 @@ namespace Calmebex.ServiceLibrary.QueryDecorators
             {
                 return;
             }
-            SPWeb web = SPContext.Current.Web;
             foreach (string prop in this.mManagedProperties)
             {
                 DataTable dtable = querySiteData(distinctIds, prop, options);

@@ -103,8 +103,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 decoratedData = Decorator.decorate(resultSet, options);
             }
 
-            int count = Math.Min(maxNumberOfResults, Int32.MaxValue);
-
             StringBuilder sb = new StringBuilder();
 
             /// Run through the result in order to create a merged result for the view.
@@ -184,16 +182,15 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                         }
                         foreach (INode node in result[variable])
                         {
-                            var xNode = node;
                             // Empty literals still print a cell so the columns stay aligned with
                             // the header.
-                            if (xNode.NodeType == NodeType.Literal && ((ILiteralNode)xNode).Value == "")
+                            if (node.NodeType == NodeType.Literal && ((ILiteralNode)node).Value == "")
                             {
                                 sb.Append("<td></td>");
                             }
                             else
                             {
-                                Object val = getObjectValue(realCol, xNode);
+                                Object val = getObjectValue(realCol, node);
                                 sb.Append("<td>");
                                 // Formatting goes through the queried column while the value is
                                 // parsed by the real field type; for taxonomy these are the text
@@ -411,11 +408,11 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 String t = tokens[i];
                 try
                 {
-                    String[] tear = t.Split(';');
-                    if (tear.Length > 1)
+                    String[] parts = t.Split(';');
+                    if (parts.Length > 1)
                     {
                         // A third part picks a web by title; without it the current web is used.
-                        requestListField(tear[0].Trim(), tear[1].Trim(), tear.Length > 2 ? tear[2].Trim() : null);
+                        requestListField(parts[0].Trim(), parts[1].Trim(), parts.Length > 2 ? parts[2].Trim() : null);
                     }
                     else
                     {
@@ -613,8 +610,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
         private List<DataRow> getDecorationForRow(List<DataRow>[,] decoratedData, int row)
         {
             if (decoratedData == null) return null;
-            int count2 = decoratedData.GetLength(1);
-            for (int data = 0; data < count2; data++)
+            int columnCount = decoratedData.GetLength(1);
+            for (int data = 0; data < columnCount; data++)
             {
                 if (decoratedData[row, data] != null && decoratedData[row, data].Count > 0) return decoratedData[row, data];
             }
@@ -645,7 +642,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             String imgUrl = SPUtility.ConcatUrls("/_layouts/images/", SPUtility.MapToIcon(SPContext.Current.Web, SPUtility.ConcatUrls(url.AbsoluteUri, dataUriString), "", IconSize.Size16));
 
             // Values are JavaScript-encoded for the string literal and then HTML-attribute-encoded
-            // at line 550, because they end up inside onclick attributes.
+            // below, because they end up inside onclick attributes.
             String onclickEdit = String.Format("editDocumentWithProgID2('{0}', '', 'SharePoint.OpenDocuments', '0', '{1}', '0')", HttpUtility.JavaScriptStringEncode("/" + HttpUtility.UrlPathEncode(dataUriString)), HttpUtility.JavaScriptStringEncode(url.AbsoluteUri));
             String onclickProp = String.Format("EditItem2(event, '{0}/_layouts/listform.aspx?PageType=4&ListId={1}&ID={2}')", HttpUtility.JavaScriptStringEncode(url.ToString()), HttpUtility.JavaScriptStringEncode(((ILiteralNode)webUrlNode).Value), HttpUtility.JavaScriptStringEncode(((ILiteralNode)listId).Value));
             String onclickGoTo = String.Format("CALMEBEX.helper.navigateToList('{0}','/{1}');", HttpUtility.JavaScriptStringEncode(((ILiteralNode)webUrlNode).Value), HttpUtility.JavaScriptStringEncode(dataUriString));

@@ -52,9 +52,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             }
 
 
-            // Not used below; the loop checks maxNumberOfResults directly.
-            int count = Math.Min(maxNumberOfResults, Int32.MaxValue);
-
             StringBuilder sb = new StringBuilder();
 
             // className is inserted without encoding and comes from the subclass constructor.
@@ -65,9 +62,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
             Dictionary<string, string> checkTypes = getTypeProposals(resultSet, "number");
 
-            foreach (String rit in resultSet.Variables)
+            foreach (String key in resultSet.Variables)
             {
-                String key = rit;
                 // Every variable has an entry because getTypeProposals fills missing ones with the
                 // default.
                 sb.Append("<th datatype=\"" + checkTypes[key] + "\">");
@@ -79,7 +75,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             /// Put out content rows.
             sb.Append("<tbody>");
             int i = 0;
-            foreach (SparqlResult rit in resultSet.Results)
+            foreach (SparqlResult row in resultSet.Results)
             {
                 if (i >= maxNumberOfResults)
                 {
@@ -89,15 +85,14 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 i++;
                 sb.Append("<tr class=\"" + cssClass + "\">");
 
-                foreach (string variable in resultSet.Variables)
+                foreach (string key in resultSet.Variables)
                 {
-                    String key = variable;
                     sb.Append("<td>");
                     // Unbound values and blank nodes give an empty cell, which keeps the column
                     // count steady.
-                    if (rit.HasBoundValue(key))
+                    if (row.HasBoundValue(key))
                     {
-                        INode n = rit[key];
+                        INode n = row[key];
                         if (n is ILiteralNode)
                         {
                             ILiteralNode l = (ILiteralNode)n;
@@ -134,7 +129,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             int neededMaps = result.Variables.Count();
             int i = 0;
             Dictionary<String, String> processedTypes = new Dictionary<String, String>();
-            foreach (SparqlResult rit in result.Results)
+            foreach (SparqlResult row in result.Results)
             {
                 /// Check 20 lines.
                 if (i++ > 20)
@@ -142,9 +137,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                     break;
                 }
 
-                foreach (string variable in result.Variables)
+                foreach (string key in result.Variables)
                 {
-                    String key = variable;
                     // The first bound value decides a variable's type; later rows never change it.
                     if (processedTypes.ContainsKey(key))
                     {
@@ -152,18 +146,18 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                     }
 
                     /// Check if not bound.
-                    if (!rit.HasBoundValue(key))
+                    if (!row.HasBoundValue(key))
                     {
                         continue;
                     }
-                    if (rit[key] is UriNode)
+                    if (row[key] is UriNode)
                     {
                         processedTypes.Add(key, "uri");
                         continue;
                     }
-                    if (rit[key] is LiteralNode)
+                    if (row[key] is LiteralNode)
                     {
-                        LiteralNode literal = (LiteralNode)rit[key];
+                        LiteralNode literal = (LiteralNode)row[key];
                         if (literal.DataType == null)
                         {
                             processedTypes.Add(key, "string");
@@ -196,7 +190,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
 
                     }
-                    if (rit[key] is BlankNode)
+                    if (row[key] is BlankNode)
                     {
                         processedTypes.Add(key, "string");
                         continue;
@@ -209,9 +203,8 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 }
             }
 
-            foreach (string variable in result.Variables)
+            foreach (string key in result.Variables)
             {
-                String key = variable;
                 if (!processedTypes.ContainsKey(key))
                 {
                     // Variables unbound in every checked row get defaultType, "number" for the

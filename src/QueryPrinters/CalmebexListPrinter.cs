@@ -61,7 +61,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             parseOptions();
 
 
-            var max = maxNumberOfResults;
             var sb = new StringBuilder();
             sb.Append("<ul class=\"calmebexSA_list_qp\">");
 
@@ -106,7 +105,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
                 var cssClass = counter % 2 == 0 ? "even" : "odd";
                 sb.Append("<li class=\"" + cssClass + "\">");
-                var nodeValues = new List<string>();
                 var first = true;
                 var i = 0;
                 foreach (var v in resultSet.Variables)
@@ -178,7 +176,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
 
                 var cssClass = counter % 2 == 0 ? "even" : "odd";
                 sb.Append("<li class=\"" + cssClass + "\">");
-                var nodeValues = new List<string>();
                 var first = true;
                 var i = 0;
                 foreach (var v in resultSet.Variables)

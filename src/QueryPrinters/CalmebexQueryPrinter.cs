@@ -188,7 +188,7 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             string extraOnClick = "";
             string linkDestination = "href";
             string ending;
-            IUriNode sndtn = (IUriNode)dataNode;
+            IUriNode uriNode = (IUriNode)dataNode;
             // For variables the page sends back, the value goes in a data attribute instead of
             // href. The click handler climbs to the enclosing calmebexSA_query div, moves up two more
             // ancestors, writes the value into the inputs there and posts back.
@@ -200,11 +200,11 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
                 linkDestination = "data";
                 // The value sent back is "<mapped name>;<absolute URI>", so the receiver splits on
                 // the first ";".
-                ending = this.VariablesToSend[var] + ";" + sndtn.Uri.AbsoluteUri;
+                ending = this.VariablesToSend[var] + ";" + uriNode.Uri.AbsoluteUri;
             }
             else
             {
-                ending = sndtn.Uri.AbsoluteUri;
+                ending = uriNode.Uri.AbsoluteUri;
             }
             // Encoding is done once here, after the send prefix is added, so both forms are
             // attribute-safe.

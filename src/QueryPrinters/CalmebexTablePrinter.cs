@@ -55,7 +55,6 @@ namespace Calmebex.ServiceLibrary.QueryPrinters
             }
 
 
-            var max = maxNumberOfResults;
             var sb = new StringBuilder();
             sb.Append("<table class=\"calmebexSA_table_qp\">");
 
