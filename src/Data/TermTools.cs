@@ -233,8 +233,8 @@ namespace Calmebex.ServiceLibrary.Data
 
         public static void addParentGUID(Term t, string parent)
         {
-            var pt = t.TermStore.GetTerm(new Guid(parent));
-            addParentGUID(t, pt);
+            var parentTerm = t.TermStore.GetTerm(new Guid(parent));
+            addParentGUID(t, parentTerm);
         }
 
         /// <summary>
@@ -270,8 +270,8 @@ namespace Calmebex.ServiceLibrary.Data
 
         public static void removeParentGUID(Term t, string parent)
         {
-            var pt = t.TermStore.GetTerm(new Guid(parent));
-            removeParentGUID(t, pt);
+            var parentTerm = t.TermStore.GetTerm(new Guid(parent));
+            removeParentGUID(t, parentTerm);
         }
 
         /// <summary>
@@ -362,8 +362,8 @@ namespace Calmebex.ServiceLibrary.Data
 
         public static void addRelatedGUID(Term t, string t2)
         {
-            var pt = t.TermStore.GetTerm(new Guid(t2));
-            addRelatedGUID(t, pt);
+            var relatedTerm = t.TermStore.GetTerm(new Guid(t2));
+            addRelatedGUID(t, relatedTerm);
         }
         /// <summary>
         /// Related links are kept on both terms.
@@ -407,8 +407,7 @@ namespace Calmebex.ServiceLibrary.Data
         /// </summary>
         public static string getTaggingRule (Term t)
         {
-            string r = getValue(t, "L2RULE");
-            return r;
+            return getValue(t, "L2RULE");
         }
 
         public static bool hasTaggingRule(Term t)

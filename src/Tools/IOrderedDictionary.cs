@@ -7,7 +7,7 @@ namespace Calmebex.ServiceLibrary.Tools
   /// <summary>
   /// Implements a dictionary that keeps the order in which elements are added.
   /// </summary>
-  /// <typeparam name="TKey">The K</typeparam>
+  /// <typeparam name="TKey">The key type.</typeparam>
   public interface IOrderedDictionary<TKey, TValue> : IDictionary<TKey, TValue>, ICollection<KeyValuePair<TKey, TValue>>, IEnumerable<KeyValuePair<TKey, TValue>>, IOrderedDictionary, IDictionary, ICollection, IEnumerable
   {
     #region IOrderedDictionary<TKey,TValue> Members

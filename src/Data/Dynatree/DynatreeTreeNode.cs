@@ -11,12 +11,12 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree
     {
         public string title { get; set; }
         public string key { get; set; }
-        protected TreeNode[] cldrn;
+        protected TreeNode[] _children;
         /// <summary>
         /// Setting children also sets isLazy, true only when there is at least one child; a null
         /// array throws here.
         /// </summary>
-        public TreeNode[] children { get { return cldrn; } set { cldrn = value; isLazy = value.Length > 0; } }
+        public TreeNode[] children { get { return _children; } set { _children = value; isLazy = value.Length > 0; } }
         public string addClass;
         public string[] additionalChildren;
         public bool isFolder { get; set; }
@@ -122,8 +122,8 @@ namespace Calmebex.ServiceLibrary.Data.Dynatree
 
     public class TermTreeNode : TreeNode
     {
-        private string tg;
-        public string termGuid { get { return tg; } set { tg = value; } }
+        private string _termGuid;
+        public string termGuid { get { return _termGuid; } set { _termGuid = value; } }
         public Guid sp_parentGuid;
 
         public TermTreeNode(Guid guid)
