@@ -999,10 +999,10 @@ GROUP BY t.UniqueId";
                     sql = String.Format(sql, term.Id);
                     SqlCommand sqlCommand = new SqlCommand(sql, conn);
 
-                    SqlParameter paramSubstring = new SqlParameter("@termId", SqlDbType.UniqueIdentifier);
-                    paramSubstring.Value = term.Id;
+                    SqlParameter paramTermId = new SqlParameter("@termId", SqlDbType.UniqueIdentifier);
+                    paramTermId.Value = term.Id;
 
-                    sqlCommand.Parameters.Add(paramSubstring);
+                    sqlCommand.Parameters.Add(paramTermId);
 
                     conn.Open();
                     SqlDataReader reader = sqlCommand.ExecuteReader();
