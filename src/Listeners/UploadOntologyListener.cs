@@ -201,8 +201,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
             setProperty(item, "ObjectProperties", metadata.obj_properties);
             setProperty(item, "Properties", metadata.properties);
             setProperty(item, "Triples", metadata.triples);
-            string doku = (metadata.documentation == null) ? "" : metadata.documentation;
-            setProperty(item, "Documentation", doku);
+            string documentation = (metadata.documentation == null) ? "" : metadata.documentation;
+            setProperty(item, "Documentation", documentation);
             string syntax = (metadata.syntax == null) ? "" : metadata.syntax;
             setProperty(item, "Syntax", syntax);
             string title = (metadata.title == null) ? "" : metadata.title;
@@ -240,7 +240,7 @@ namespace Calmebex.ServiceLibrary.Listeners {
         /// <param name="properties"></param>
         public override void ItemUpdated(SPItemEventProperties properties) {
             Tools.OntologyMetadata om;
-            StringBuilder fsc;
+            StringBuilder fileContent;
 
             base.ItemUpdated(properties);
 
@@ -249,10 +249,10 @@ namespace Calmebex.ServiceLibrary.Listeners {
             }
 
             // Have to make sure it actually is an ontology
-            checkForValidOntology(properties, out om, out fsc);
+            checkForValidOntology(properties, out om, out fileContent);
             // No posted file content, for example a property-only edit, means there is nothing to
             // re-read; nor is there without metadata (a .tbx file, or a file that did not parse).
-            if (fsc.ToString().Equals("") || om == null) return;
+            if (fileContent.ToString().Equals("") || om == null) return;
 
             using (SPWeb web = properties.OpenWeb()) {
                 SPList list = web.Lists[properties.ListTitle];
@@ -334,9 +334,9 @@ namespace Calmebex.ServiceLibrary.Listeners {
                     if (infile == null) return;
                     // During ItemUpdating the stored file is still the previous version, so om
                     // describes the old ontology.
-                    Stream file2 = file.OpenBinaryStream();
+                    Stream storedFile = file.OpenBinaryStream();
                     Tools.OntologyMetadata om;
-                    using (file2) om = new OntologyMetadata(file2);
+                    using (storedFile) om = new OntologyMetadata(storedFile);
                     // resolve the service application of the current context
                     SPServiceContext context = SPServiceContext.Current;
                     CalmebexClient client = new CalmebexClient(context);
@@ -356,9 +356,8 @@ namespace Calmebex.ServiceLibrary.Listeners {
                         ns.Sparqlupdate(dropGraphCommand(om.uri));
                     }
                     else {
-                        List<Uri> graphs = new List<Uri>();
                         //retrieve the triplestore graphs
-                        graphs = client.ListGraphs();
+                        List<Uri> graphs = client.ListGraphs();
                         // does new uri exist in existing graphs??
                         bool newUriExists = graphs.Contains(new Uri(metadataNew.uri));
                         // has the old version have been uploaded?

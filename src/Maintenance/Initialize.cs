@@ -107,17 +107,17 @@ namespace Calmebex.ServiceLibrary.Maintenance
 
             // get service context ir order to specify for which site actions shall be performed for
             SPServiceContext context = SPServiceContext.Current;
-            CalmebexClient gClient = new CalmebexClient(context);
+            CalmebexClient client = new CalmebexClient(context);
 
-            CalmebexServiceApplication govsa = CalmebexServiceApplication.getCalmebexServiceApplication();
-            INowShareService ns = new NowShareService(govsa);
+            CalmebexServiceApplication serviceApplication = CalmebexServiceApplication.getCalmebexServiceApplication();
+            INowShareService ns = new NowShareService(serviceApplication);
 
             // drop all graphs
             f_out("Dropping existing ontologies...");
 
             // Every listed graph is dropped, not only ontology graphs, so the store is empty
             // before the reload.
-            List<Uri> graphs = gClient.ListGraphs();
+            List<Uri> graphs = client.ListGraphs();
             foreach(Uri graph in graphs) {
                 try
                 {
@@ -146,7 +146,6 @@ namespace Calmebex.ServiceLibrary.Maintenance
                         f_out("\t" + list.Title+"...");
                         foreach (SPListItem item in list.Items)
                         {
-                            SPFile file = item.File;
                             // The comparison is against the stored choice text, so it has to match
                             // the "uploaded" choice defined in initializeOntologyMetdataCT
                             // exactly.
@@ -169,7 +168,6 @@ namespace Calmebex.ServiceLibrary.Maintenance
                             f_out("\t" + list.Title + "...");
                             foreach (SPListItem item in list.Items)
                             {
-                                SPFile file = item.File;
                                 if (item.Fields.ContainsField("Upload Status") && item["Upload Status"] != null && item["Upload Status"].Equals("uploaded"))
                                 {
                                     f_out("\t\t [found]" + item.Title);
@@ -231,7 +229,7 @@ namespace Calmebex.ServiceLibrary.Maintenance
                 SPContentType ct;
                 if (rootWeb.ContentTypes["OntologyMetadata"] == null)
                 {
-                    SPContentTypeId parent = new SPContentTypeId("0x0101"); // the id of the Document content type
+                    SPContentTypeId parent = SPBuiltInContentTypeId.Document;
                     // The type is created under the "CALMEBEX" group, which deleteOntologyMetdataCT
                     // later uses to find the columns to remove.
                     ct = ContentTypeTools.CreateSiteContentType(rootWeb, "OntologyMetadata", parent, "CALMEBEX");
