@@ -194,8 +194,6 @@ namespace Calmebex.ServiceLibrary.Tools
                 fieldsSpec.Add(new FieldSpec(taxonomyField, null));
             }
 
-            List<SPField> taxonomyFields2 = new List<SPField>();
-
             // ids is a lazy projection of fieldsSpec, so it also sees list fields added earlier in
             // the loop below. A field Id that appears on several lists is therefore kept only for
             // the first list.
@@ -216,8 +214,7 @@ namespace Calmebex.ServiceLibrary.Tools
                     if (ids.Any(x => x == field.Id.ToString()))
                         continue;
 
-                    if (!taxonomyFields2.Any(x => x.Id.ToString() == field.Id.ToString()))
-                        fieldsSpec.Add(new FieldSpec(field, list));
+                    fieldsSpec.Add(new FieldSpec(field, list));
                 }
             }
 
@@ -238,11 +235,11 @@ namespace Calmebex.ServiceLibrary.Tools
 
             SPFarm farm = SPFarm.Local;
             SPServiceCollection services = farm.Services;
-            foreach (SPService ser in services)
+            foreach (SPService service in services)
             {
-                if (!(ser is SPWebService))
+                if (!(service is SPWebService))
                     continue;
-                SPWebService webservice = (SPWebService)ser;
+                SPWebService webservice = (SPWebService)service;
                 // Iterate through each Web Application present.
                 foreach (SPWebApplication webApp in webservice.WebApplications)
                 {
@@ -271,11 +268,11 @@ namespace Calmebex.ServiceLibrary.Tools
 
             SPFarm farm = SPFarm.Local;
             SPServiceCollection services = farm.Services;
-            foreach (SPService ser in services)
+            foreach (SPService service in services)
             {
-                if (!(ser is SPWebService))
+                if (!(service is SPWebService))
                     continue;
-                SPWebService webservice = (SPWebService)ser;
+                SPWebService webservice = (SPWebService)service;
                 // Iterate through each Web Application present.
                 foreach (SPWebApplication webApp in webservice.WebApplications)
                 {
@@ -302,11 +299,11 @@ namespace Calmebex.ServiceLibrary.Tools
         {
             SPFarm farm = SPFarm.Local;
             SPServiceCollection services = farm.Services;
-            foreach (SPService ser in services)
+            foreach (SPService service in services)
             {
-                if (!(ser is SPWebService))
+                if (!(service is SPWebService))
                     continue;
-                SPWebService webservice = (SPWebService)ser;
+                SPWebService webservice = (SPWebService)service;
                 // Iterate through each Web Application present.
                 foreach (SPWebApplication webApp in webservice.WebApplications)
                 {
@@ -361,8 +358,7 @@ namespace Calmebex.ServiceLibrary.Tools
                         {
                             if (item["Upload Status"] != null && item["Upload Status"].Equals("uploaded"))
                             {
-                                SPFile file = item.File;
-                                ontologies.Add(file);
+                                ontologies.Add(item.File);
                             }
                         }
 
@@ -438,9 +434,7 @@ namespace Calmebex.ServiceLibrary.Tools
                 StreamReader sReader = new StreamReader(mStream);
 
                 // Extract the text from the StreamReader.
-                String FormattedXML = sReader.ReadToEnd();
-
-                Result = FormattedXML;
+                Result = sReader.ReadToEnd();
             }
             catch (XmlException)
             {
@@ -467,7 +461,7 @@ namespace Calmebex.ServiceLibrary.Tools
         {
             // An untyped literal counts as numeric if its value parses as a double under the
             // current culture. Plain literals carry xsd:string since RDF 1.1.
-            if (((Uri)l.DataType == null) || l.DataType.AbsoluteUri.Equals(XmlSpecsHelper.XmlSchemaDataTypeString))
+            if ((l.DataType == null) || l.DataType.AbsoluteUri.Equals(XmlSpecsHelper.XmlSchemaDataTypeString))
             {
                 try
                 {
@@ -513,7 +507,7 @@ namespace Calmebex.ServiceLibrary.Tools
         {
             // Unlike isNumericLiteral, untyped literals are never integers. The list below drops
             // double, float and decimal.
-            if (((Uri)l.DataType == null))
+            if (l.DataType == null)
             {
                 return false;
             }
@@ -622,9 +616,8 @@ namespace Calmebex.ServiceLibrary.Tools
 
             String sparqlvars = "";
 
-            foreach (String svar in set.Variables)
+            foreach (String sparqlvar in set.Variables)
             {
-                string sparqlvar = svar;
                 sparqlvars = sparqlvars + "<variable name=\"" + sparqlvar + "\"/>";
             }
 
@@ -651,26 +644,25 @@ namespace Calmebex.ServiceLibrary.Tools
             {
                 #region bind vars
 
-                Set set1 = new Set();
+                Set row = new Set();
 
-                set1.ID = rowid;
+                row.ID = rowid;
                 rowid++;
 
-                foreach (String svar in set.Variables)
+                foreach (String sparqlvar in set.Variables)
                 {
-                    string sparqlvar = svar;
                     INode val = result[sparqlvar];
                     //to fix issue with optional and union, that creates vars without bindings
                     if (val == null)
                     {
                         val = g.CreateLiteralNode("");
                     }
-                    set1.Add(sparqlvar, val);
+                    row.Add(sparqlvar, val);
                 }
 
                 #endregion
 
-                sset.Results.Add(set1.ToSparqlResult());
+                sset.Results.Add(row.ToSparqlResult());
             }
 
 

@@ -26,15 +26,15 @@ namespace Calmebex.ServiceLibrary.Tools
 
                 // Created as a child of the parent type and placed in this web's collection; the
                 // group is set before it is added.
-                SPContentType sharedDocumentCT = new SPContentType(parentCT, web.ContentTypes, contentTypeName)
+                SPContentType contentType = new SPContentType(parentCT, web.ContentTypes, contentTypeName)
                 {
                     Group = group
                 };
 
-                web.ContentTypes.Add(sharedDocumentCT);
-                sharedDocumentCT.Update();
+                web.ContentTypes.Add(contentType);
+                contentType.Update();
 
-                return sharedDocumentCT;
+                return contentType;
             }
             else
                 return web.AvailableContentTypes[contentTypeName];
@@ -55,11 +55,11 @@ namespace Calmebex.ServiceLibrary.Tools
             if (!web.Fields.ContainsField(displayName))
             {
                 // The false argument makes the column optional.
-                string LocDocFieldInternalName = web.Fields.Add(displayName, fieldType, false);
-                SPField LocDocField = web.Fields.GetFieldByInternalName(LocDocFieldInternalName);
-                LocDocField.Group = groupDescriptor;
-                LocDocField.Update();
-                return LocDocField;
+                string internalName = web.Fields.Add(displayName, fieldType, false);
+                SPField field = web.Fields.GetFieldByInternalName(internalName);
+                field.Group = groupDescriptor;
+                field.Update();
+                return field;
             }
             else
                 return web.Fields[displayName];
@@ -80,11 +80,11 @@ namespace Calmebex.ServiceLibrary.Tools
             {
                 // Same as the overload above, with the given choices added for choice-style
                 // fields; both flags are false.
-                string LocDocFieldInternalName = web.Fields.Add(displayName, fieldType, false, false, choices);
-                SPField LocDocField = web.Fields.GetFieldByInternalName(LocDocFieldInternalName);
-                LocDocField.Group = groupDescriptor;
-                LocDocField.Update();
-                return LocDocField;
+                string internalName = web.Fields.Add(displayName, fieldType, false, false, choices);
+                SPField field = web.Fields.GetFieldByInternalName(internalName);
+                field.Group = groupDescriptor;
+                field.Update();
+                return field;
             }
             else
                 return web.Fields[displayName];
