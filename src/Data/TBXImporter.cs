@@ -75,8 +75,7 @@ namespace Calmebex.ServiceLibrary.Data
 
         private string createSKOSfile(string fileName)
         {
-            string outputFileName = transform(fileName);
-            return outputFileName;
+            return transform(fileName);
         }
 
         /// <summary>
@@ -95,31 +94,31 @@ namespace Calmebex.ServiceLibrary.Data
             Logger.log("Creating SKOS File:" + outputFileName);
             Logger.log("Using schema name :" + schemaName);
                        
-            StringReader strXL = new StringReader(xsltString);
-            XmlReader xsltsr = XmlReader.Create(strXL);
+            StringReader xsltText = new StringReader(xsltString);
+            XmlReader xsltReader = XmlReader.Create(xsltText);
 
             XslCompiledTransform xslt = new XslCompiledTransform();
-            xslt.Load(xsltsr);
+            xslt.Load(xsltReader);
 
-            XmlReader rd;
-            XPathDocument xpathdoc = openXmlDocument(inputFileName, out rd);
+            XmlReader inputReader;
+            XPathDocument xpathdoc = openXmlDocument(inputFileName, out inputReader);
 
-            XmlWriter xwo = XmlWriter.Create(outputFileName, xslt.OutputSettings);
+            XmlWriter outputWriter = XmlWriter.Create(outputFileName, xslt.OutputSettings);
 
             XsltArgumentList arguments = new XsltArgumentList();
             arguments.AddParam("schemaName", "", schemaName);
             
             // The stylesheet parameter schemaName is set only in this run; the second run below
             // writes to a string writer that is never read.
-            xslt.Transform(xpathdoc, arguments, xwo);
-            xwo.Flush();
-            xwo.Close();
-            StringWriter Testwr = new StringWriter();
-            xslt.Transform(xpathdoc, null, Testwr);
+            xslt.Transform(xpathdoc, arguments, outputWriter);
+            outputWriter.Flush();
+            outputWriter.Close();
+            StringWriter unreadOutput = new StringWriter();
+            xslt.Transform(xpathdoc, null, unreadOutput);
 
             // The reader has to stay open until both transforms finish, since the XPathDocument
             // was built from it.
-            rd.Close();
+            inputReader.Close();
             return outputFileName;
         }
 

@@ -699,10 +699,10 @@ namespace Calmebex.ServiceLibrary.Data
             {
                 return uriNode.Uri.AbsoluteUri;
             }
-            IBlankNode blackNode = node as IBlankNode;
-            if (blackNode != null)
+            IBlankNode blankNode = node as IBlankNode;
+            if (blankNode != null)
             {
-                return blackNode.InternalID;
+                return blankNode.InternalID;
             }
             return node.ToString();
         }

@@ -144,10 +144,10 @@ namespace Calmebex.ServiceLibrary.Memcached
             AddressFamily usedIPProt = Socket.OSSupportsIPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
             conf.Servers.Add(new IPEndPoint(addresses.FirstOrDefault(x => x.AddressFamily == usedIPProt) ?? addresses.First(), port));
             conf.Protocol = MemcachedProtocol.Text;
-            MemcachedClient tmpCli = new MemcachedClient(conf);
+            MemcachedClient client = new MemcachedClient(conf);
 
             // Stats() runs outside the try, so an exception it throws propagates to the caller.
-            var stats = tmpCli.Stats();
+            var stats = client.Stats();
             try
             {
                 var uptime = stats.GetUptime(new IPEndPoint(addresses.FirstOrDefault(x => x.AddressFamily == usedIPProt) ?? addresses.First(), port));
